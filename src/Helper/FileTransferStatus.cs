@@ -1,0 +1,9 @@
+namespace ObvoVo.Helper
+{
+    public enum FileTransferStatus
+    {
+        Verifying,
+        Successful,
+        Failed
+    }
+}
