@@ -11,7 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using ObvoVo.Dispense;
 using ObvoVo.Models;
 using PractiPakPlus.Models;
 using PractiPakPlus.Tools;
@@ -20,7 +19,6 @@ using Common.Helper;
 using Newtonsoft.Json;
 using Common;
 using System.Net.Http.Headers;
-using ObvoVo.Dispense.ZSystem;
 
 namespace ObvoVo.Controller
 {
@@ -45,7 +43,7 @@ namespace ObvoVo.Controller
         {
             try
             {
-                AlnoVioCloudHelper.SendNotification(webApiConfig, isManual ? NotificationType.SyncSettingManually : NotificationType.SyncSettingAutomatically, isManual ? "Start Dispense Sync from Settings" : "Start Dispense Sync Auto", "");
+                AlnoVioCloudHelper.SendNotification(webApiConfig, isManual ? NotificationType.StartDispenseSyncManual : NotificationType.StartDispenseSyncAuto, isManual ? "Start Dispense Sync from Settings" : "Start Dispense Sync Auto", "");
 
                 logger.Info("Task Dispense System Started...");
                 logger.Info("Dispense script lookback: {0} day(s)", GetScriptLookbackDays());
@@ -66,7 +64,7 @@ namespace ObvoVo.Controller
             }
             finally
             {
-                AlnoVioCloudHelper.SendNotification(webApiConfig, isManual ? NotificationType.CompleteSyncSettingManually : NotificationType.CompleteSyncSettingAutomatically, isManual ? "Completed Dispense Sync from Settings" : "Completed Dispense Sync Auto", "");
+                AlnoVioCloudHelper.SendNotification(webApiConfig, isManual ? NotificationType.DispenseSyncManualCompleted : NotificationType.DispenseSyncAutoCompleted, isManual ? "Completed Dispense Sync from Settings" : "Completed Dispense Sync Auto", "");
             }
         }
 

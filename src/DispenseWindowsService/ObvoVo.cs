@@ -363,8 +363,8 @@ namespace DispenseWindowsService
                     engine,
                     pharmacyConfig,
                     sqsReponse);
-                // Passes false as the first argument, where the queue path in ProcessUploadData
-                // passes enableAutoReconciliation true.
+                // Passes isManual false: the timed run is the automatic sync, where the queue path
+                // in ProcessUploadData passes isManual true.
                 dspController.HandleDispense(false);
 
                 // Deferred-script checks run only when the app setting is true and the dispensing
@@ -534,7 +534,7 @@ namespace DispenseWindowsService
                     engine,
                     pharmacyConfig,
                     sqsReponse);
-                dispenseController.HandleDispense(enableAutoReconciliation:true);
+                dispenseController.HandleDispense(isManual: true);
 
             }
             else if (sqsReponse.Target == "dispense" && sqsReponse.Cmd == "uploaddataondemand")

@@ -1,0 +1,33 @@
+// Stand-in for the maker's Common library (see README, "Stand-ins").
+using System;
+using System.Data;
+using System.IO;
+using System.Xml.Linq;
+
+namespace Common
+{
+    public static class CommUtils
+    {
+        public static bool ToBool(string value)
+        {
+            var v = (value ?? string.Empty).Trim().ToLowerInvariant();
+            return v == "true" || v == "1" || v == "yes";
+        }
+
+        public static long ToI(DataRow row, string column)
+        {
+            if (row == null || !row.Table.Columns.Contains(column) || row[column] == DBNull.Value)
+                return 0;
+            decimal d;
+            return decimal.TryParse(Convert.ToString(row[column], System.Globalization.CultureInfo.InvariantCulture),
+                System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d) ? (long)d : 0;
+        }
+
+        /// <summary>Reads connectionString from dbconfig.xml beside the exe; a relative path is made absolute against startupPath.</summary>
+        public static string GetSQLConnectionString(string startupPath)
+        {
+            var value = ((string)XDocument.Load(Path.Combine(startupPath, "dbconfig.xml")).Root.Element("connectionString") ?? string.Empty).Trim();
+            return Path.IsPathRooted(value) ? value : Path.GetFullPath(Path.Combine(startupPath, value));
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using Common;
+using DBreeze;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ObvoVo;
+using ObvoVo.Helper;
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DispenseWindowsService.Tests
+{
+    /// <summary>
+    /// The stand-in web server that test.sh starts: its seed, and the requests it received.
+    /// </summary>
+    public static class StandIns
+    {
+        public const string Url = "http://127.0.0.1:5057";
+        private static readonly HttpClient client = new HttpClient();
+
+        public static void Reset()
+        {
+            client.PostAsync(Url + "/_reset", null).Result.EnsureSuccessStatusCode();
+        }
+
+        public static void Seed(string key, object value)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
+            client.PutAsync(Url + "/_seed/" + key, content).Result.EnsureSuccessStatusCode();
+        }
+
+        public static JArray Requests(string path)
+        {
+            return JArray.Parse(client.GetStringAsync(Url + "/_requests?path=" + path).Result);
+        }
+
+        /// <summary>
+        /// The bodies posted to path, each element of a posted array on its own.
+        /// </summary>
+        public static JToken[] Posted(string path)
+        {
+            return Requests(path).Where(r => (string)r["method"] == "POST" && ((string)r["path"]).TrimStart('/') == path)
+                .Select(r => JToken.Parse((string)r["body"]))
+                .SelectMany(b => b is JArray array ? array.Children() : new[] { b }).ToArray();
+        }
+
+        public static WebApiConfig WebApi()
+        {
+            var settings = ConfigurationManager.AppSettings;
+            return new WebApiConfig { URL = settings["ApiURL"], UserName = settings["UserName"], Password = settings["PassWord"], Client_Id = settings["Client_Id"], Client_Secret = settings["Client_Secret"] };
+        }
+
+        public static OIPharmacyConfigDTO PharmacyConfig(DispensingSystem system)
+        {
+            var config = JsonConvert.DeserializeObject<OIPharmacyConfigDTO>(client.GetStringAsync(Url + "/sqs/api/pharconfigsqs").Result);
+            config.DispensingSystem = system;
+            return config;
+        }
+
+        public static DBreezeEngine NewEngine()
+        {
+            return new DBreezeEngine(Path.Combine(Path.GetTempPath(), "dbreeze-" + Guid.NewGuid()));
+        }
+    }
+}
