@@ -25,5 +25,6 @@ for i in $(seq 60); do
     curl -s -o /dev/null 127.0.0.1:5000 && curl -s -o /dev/null 127.0.0.1:5057/_requests && break
     sleep 1
 done
-aws --endpoint-url "$AWS_ENDPOINT_URL" sqs create-queue --queue-name dispense-commands >/dev/null
+# The SQS client, given the AWSHostLink address, signs for us-east-1: the queue lives there.
+aws --endpoint-url "$AWS_ENDPOINT_URL" --region us-east-1 sqs create-queue --queue-name dispense-commands >/dev/null
 aws --endpoint-url "$AWS_ENDPOINT_URL" s3 mb s3://dispense-logs >/dev/null 2>&1 || true

@@ -47,7 +47,7 @@ namespace DispenseWindowsService.Tests
         {
             return Requests(path).Where(r => (string)r["method"] == "POST" && ((string)r["path"]).TrimStart('/') == path)
                 .Select(r => JToken.Parse((string)r["body"]))
-                .SelectMany(b => b is JArray array ? array.Children() : new[] { b }).ToArray();
+                .SelectMany(b => b is JArray array ? array.Children().ToArray() : new[] { b }).ToArray();
         }
 
         public static WebApiConfig WebApi()
