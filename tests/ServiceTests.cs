@@ -47,13 +47,15 @@ namespace DispenseWindowsService.Tests
             get { lock (output) { return output.ToString(); } }
         }
 
-        public void WaitFor(string text)
+        /// <summary>Waits up to a minute for text in the output, after the first appearance of after when given.</summary>
+        public void WaitFor(string text, string after = "")
         {
-            for (int i = 0; i < 600 && !Output.Contains(text); i++)
+            Func<string> tail = () => { var all = Output; var at = all.IndexOf(after); return at < 0 ? "" : all.Substring(at); };
+            for (int i = 0; i < 600 && !tail().Contains(text); i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains(text, Output);
+            Assert.Contains(text, tail());
         }
 
         /// <summary>Presses Enter, which stops the program.</summary>

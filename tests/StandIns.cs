@@ -1,3 +1,6 @@
+using Amazon.S3;
+using Amazon.S3.Model;
+using Amazon.SQS;
 using Common;
 using DBreeze;
 using Newtonsoft.Json;
@@ -61,6 +64,36 @@ namespace DispenseWindowsService.Tests
             var config = JsonConvert.DeserializeObject<OIPharmacyConfigDTO>(client.GetStringAsync(Url + "/sqs/api/pharconfigsqs").Result);
             config.DispensingSystem = system;
             return config;
+        }
+
+        /// <summary>
+        /// Sends a command to a queue in moto (created when missing), as the cloud does.
+        /// </summary>
+        public static void Send(string json, string queue = "dispense-commands")
+        {
+            using (var sqs = new AmazonSQSClient(new AmazonSQSConfig { ServiceURL = "http://127.0.0.1:5000" }))
+            {
+                sqs.SendMessage(sqs.CreateQueue(queue).QueueUrl, json);
+            }
+        }
+
+        /// <summary>
+        /// The bytes of the newest object of the settings' bucket whose key starts with prefix, put there in the last 30 seconds.
+        /// </summary>
+        public static byte[] LatestUpload(string prefix)
+        {
+            using (var s3 = new AmazonS3Client(new AmazonS3Config { ServiceURL = "http://127.0.0.1:5000", ForcePathStyle = true }))
+            {
+                var bucket = ConfigurationManager.AppSettings["AWSBucketName"];
+                var latest = s3.ListObjectsV2(new ListObjectsV2Request { BucketName = bucket, Prefix = prefix }).S3Objects
+                    .Where(o => o.LastModified > DateTime.Now.AddSeconds(-30)).OrderBy(o => o.LastModified).Last();
+                using (var response = s3.GetObject(bucket, latest.Key))
+                using (var memory = new MemoryStream())
+                {
+                    response.ResponseStream.CopyTo(memory);
+                    return memory.ToArray();
+                }
+            }
         }
 
         public static DBreezeEngine NewEngine()
