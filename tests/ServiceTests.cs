@@ -17,7 +17,8 @@ namespace DispenseWindowsService.Tests
         private readonly StringBuilder output = new StringBuilder();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "dispense-run-" + Guid.NewGuid());
 
-        public ProgramRun()
+        /// <param name="prepare">Called with the program's folder before it starts.</param>
+        public ProgramRun(Action<string> prepare = null)
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "src", "DispenseWindowsService.csproj")))
@@ -30,6 +31,7 @@ namespace DispenseWindowsService.Tests
                 Directory.CreateDirectory(Folder);
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             }
+            prepare?.Invoke(Folder);
             var start = new ProcessStartInfo("mono", "DispenseWindowsService.exe")
             {
                 WorkingDirectory = Folder,
@@ -55,7 +57,7 @@ namespace DispenseWindowsService.Tests
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains(text, tail());
+            Assert.True(tail().Contains(text), "Not found: " + text + "\n" + Output);
         }
 
         /// <summary>Presses Enter, which stops the program.</summary>
