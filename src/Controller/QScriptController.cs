@@ -135,7 +135,7 @@ namespace ObvoVo.Controller
 
                 // If SCRIPTCODES is present, handle it inline — no HTTP callback required.
                 if (!scriptCodes.Equals(default(KeyValuePair<string, string>)) &&
-                    _pharConfig.DispensingSystem == DispensingSystem.Minfos)
+                    _pharConfig.DispensingSystem == DispensingSystem.NewMinfos)
                 {
                     if (!prescriptionIdList.Equals(default(KeyValuePair<string, string>)))
                     {
@@ -287,7 +287,7 @@ namespace ObvoVo.Controller
                             alnoVioSyncFredQscript.makeSureNORPTPRN_DATNotPresent();
                         }
                     }
-                    if (_pharConfig.DispensingSystem == DispensingSystem.Minfos)
+                    if (_pharConfig.DispensingSystem == DispensingSystem.NewMinfos)
                     {
                         try
                         {

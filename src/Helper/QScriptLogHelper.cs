@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Windows.Forms;
 using NLog;
 
 namespace ObvoVo.Helper
@@ -60,9 +59,7 @@ namespace ObvoVo.Helper
                 pharmacyConfig.AWSSQSQueueName,
                 DateTime.Now.ToString("ddMMyyyyTHHmmss"));
 
-            string zipPath = Path.Combine(
-                Path.GetDirectoryName(Application.ExecutablePath),
-                zipFileName);
+            string zipPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, zipFileName);
 
             try
             {
@@ -113,11 +110,10 @@ namespace ObvoVo.Helper
             }
         }
 
+        // NLog.config writes the logs under ${basedir}, the AppDomain's base directory.
         private static string GetLogsDirectory()
         {
-            return Path.Combine(
-                Path.GetDirectoryName(Application.ExecutablePath),
-                "logs");
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
         }
     }
 }
