@@ -23,9 +23,11 @@ namespace Common
                 System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d) ? (long)d : 0;
         }
 
-        /// <summary>Reads connectionString from dbconfig.xml beside the exe; a relative path is made absolute against startupPath.</summary>
+        /// <summary>Reads connectionString from dbconfig.xml beside the exe (else beside the app base, as under a test host); a relative path is made absolute against that folder.</summary>
         public static string GetSQLConnectionString(string startupPath)
         {
+            if (!File.Exists(Path.Combine(startupPath, "dbconfig.xml")))
+                startupPath = AppDomain.CurrentDomain.BaseDirectory;
             var value = ((string)XDocument.Load(Path.Combine(startupPath, "dbconfig.xml")).Root.Element("connectionString") ?? string.Empty).Trim();
             return Path.IsPathRooted(value) ? value : Path.GetFullPath(Path.Combine(startupPath, value));
         }

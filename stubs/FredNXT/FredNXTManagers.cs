@@ -160,8 +160,9 @@ namespace dispenseFredNXTService
 
         public static async Task<List<FredNXTDispenseScript>> GetScriptsByDate(string url, string accessKey, string subscriptionKey, DateTime from, DateTime to, bool isFredApiKey)
         {
+            // By day: the scripts dispensed from the day of from to the day of to.
             var list = await FredNXTClient.GetList<FredNXTDispenseScript>(url, "scripts", accessKey, subscriptionKey, isFredApiKey).ConfigureAwait(false);
-            return list.Where(x => x.DispenseDate >= from && x.DispenseDate <= to).ToList();
+            return list.Where(x => x.DispenseDate >= from.Date && x.DispenseDate < to.Date.AddDays(1)).ToList();
         }
 
         public static DataTable GetScriptsBypatNum(string url, string accessKey, string subscriptionKey, long patNum, DateTime from, DateTime to, bool isPlus)
