@@ -1,10 +1,7 @@
-using Amazon.S3;
-using Amazon.S3.Model;
 using Common;
 using Newtonsoft.Json.Linq;
 using ObvoVo;
 using ObvoVo.Controller;
-using ObvoVo.Helper;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,15 +22,7 @@ namespace DispenseWindowsService.Tests
             var config = StandIns.PharmacyConfig(system);
             config.FredNXTAPIPlusURL = StandIns.Url + "/freddispenseplus";
             var sqs = new SQSReponse { Target = "qscript", Cmd = "execute", Payload = new[] { new KeyValuePair<string, string>(key, value) } };
-            QScriptLogHelper.ClearQScriptLogs();
-            try
-            {
-                new QScriptController(config, StandIns.WebApi(), sqs).ProcessQScript();
-            }
-            finally
-            {
-                QScriptLogHelper.UploadQScriptLogsToS3(config);
-            }
+            new QScriptController(config, StandIns.WebApi(), sqs).ProcessQScript();
         }
 
         private static string[] Posted(string path, string jsonPath)
@@ -44,20 +33,29 @@ namespace DispenseWindowsService.Tests
         [Fact]
         public void NewMinfosScriptCodesQueuesEachValidCodeAndTheLogZipReachesTheBucket()
         {
-            var start = DateTime.UtcNow.AddSeconds(-1);
-            Run(DispensingSystem.NewMinfos, "SCRIPTCODES", "101,x,102");
-            Assert.Equal(new[] { "101", "102" }, Posted("newminfos/queue", "ScriptCode"));
-            using (var s3 = new AmazonS3Client(Amazon.RegionEndpoint.APSoutheast2))
+            StandIns.Reset();
+            StandIns.Seed("sqs/api/pharconfigsqs", StandIns.PharmacyConfig(DispensingSystem.NewMinfos));
+            try
             {
-                var zip = s3.ListObjectsV2(new ListObjectsV2Request { BucketName = S3Helper.bucketName }).S3Objects
-                    .Single(o => o.Key.Contains("qscript/qscript_dispense-commands_") && o.LastModified.ToUniversalTime() >= start);
-                using (var body = s3.GetObject(S3Helper.bucketName, zip.Key).ResponseStream)
-                using (var archive = new ZipArchive(body))
+                using (var run = new ProgramRun())
                 {
-                    var log = new StreamReader(archive.Entries.Single().Open()).ReadToEnd();
-                    Assert.Contains("Skipping invalid script code value: x", log);
-                    Assert.Contains("Queue Repeat (inline): 102", log);
+                    run.WaitFor("Waiting for new msg in SQS");
+                    var command = "{\"Target\":\"qscript\",\"Cmd\":\"execute\",\"Payload\":[{\"Key\":\"SCRIPTCODES\",\"Value\":\"101,x,102\"}]}";
+                    StandIns.Send(command);
+                    run.WaitFor("QScript logs uploaded to S3", "message fetched " + command);
+                    run.Stop();
                 }
+                Assert.Equal(new[] { "101", "102" }, Posted("newminfos/queue", "ScriptCode"));
+            }
+            finally
+            {
+                StandIns.Reset();
+            }
+            using (var archive = new ZipArchive(new MemoryStream(StandIns.LatestUpload("logs/qscript/qscript_dispense-commands_"))))
+            {
+                var log = new StreamReader(archive.Entries.Single().Open()).ReadToEnd();
+                Assert.Contains("Skipping invalid script code value: x", log);
+                Assert.Contains("Queue Repeat (inline): 102", log);
             }
         }
 

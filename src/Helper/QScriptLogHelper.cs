@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Windows.Forms;
 using NLog;
 
 namespace ObvoVo.Helper
@@ -59,7 +60,9 @@ namespace ObvoVo.Helper
                 pharmacyConfig.AWSSQSQueueName,
                 DateTime.Now.ToString("ddMMyyyyTHHmmss"));
 
-            string zipPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, zipFileName);
+            string zipPath = Path.Combine(
+                Path.GetDirectoryName(Application.ExecutablePath),
+                zipFileName);
 
             try
             {
@@ -110,10 +113,11 @@ namespace ObvoVo.Helper
             }
         }
 
-        // NLog.config writes the logs under ${basedir}, the AppDomain's base directory.
         private static string GetLogsDirectory()
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
+            return Path.Combine(
+                Path.GetDirectoryName(Application.ExecutablePath),
+                "logs");
         }
     }
 }
