@@ -19,7 +19,7 @@ if ! curl -s -o /dev/null 127.0.0.1:5000; then
     moto_server -H 127.0.0.1 -p 5000 >.standins/moto.log 2>&1 & started+=($!)
 fi
 if ! curl -s -o /dev/null 127.0.0.1:5057/_requests; then
-    (cd stubs/server && REQUESTS_DIR=../../.standins dotnet bin/Debug/net10.0/StandInServer.dll --urls http://127.0.0.1:5057 >../../.standins/server.log 2>&1) & started+=($!)
+    (cd stubs/server && REQUESTS_DIR=../../.standins exec dotnet bin/Debug/net10.0/StandInServer.dll --urls http://127.0.0.1:5057 >../../.standins/server.log 2>&1) & started+=($!)
 fi
 for i in $(seq 60); do
     curl -s -o /dev/null 127.0.0.1:5000 && curl -s -o /dev/null 127.0.0.1:5057/_requests && break
