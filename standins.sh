@@ -8,7 +8,7 @@ export MONO_IOMAP=all AWS_ENDPOINT_URL=http://127.0.0.1:5000 AWS_ACCESS_KEY_ID=t
 if ! command -v mono >/dev/null; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel >/dev/null
 fi
-command -v moto_server >/dev/null || pip install -q 'moto[server]' awscli
+{ command -v moto_server && command -v aws; } >/dev/null || pip install -q 'moto[server]' awscli
 mkdir -p .standins
 started=()
 stop_standins() { [ ${#started[@]} -eq 0 ] || kill "${started[@]}" 2>/dev/null; }
