@@ -8,7 +8,6 @@ using ObvoVo.Controller;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -16,7 +15,6 @@ namespace DispenseWindowsService.Tests
 {
     public class DispenseSyncTests
     {
-        private static readonly HttpClient http = new HttpClient();
         private static readonly MemoryTarget log = new MemoryTarget { Layout = "${message}" };
 
         static DispenseSyncTests()
@@ -35,20 +33,10 @@ namespace DispenseWindowsService.Tests
             new DispenseController(StandIns.WebApi(), engine, config, new SQSReponse { Target = "dispense", Cmd = cmd, Table = cmd == "refresh" ? "patient" : null, Payload = pairs }).HandleDispense(true);
         }
 
-        private static JArray Get(string key)
-        {
-            return JArray.Parse(http.GetStringAsync(StandIns.Url + "/" + key).Result);
-        }
-
-        private static void ClearRequests()
-        {
-            http.DeleteAsync(StandIns.Url + "/_requests").Result.EnsureSuccessStatusCode();
-        }
-
         /// <summary>The seed's scripts are dated for 2026-12-18: moves them by the days since, and returns them as seeded.</summary>
         private static JArray KeepAge(string key)
         {
-            var scripts = Get(key);
+            var scripts = StandIns.Get(key);
             var moved = (JArray)scripts.DeepClone();
             foreach (var s in moved)
             {
@@ -85,7 +73,7 @@ namespace DispenseWindowsService.Tests
         {
             StandIns.Reset();
             StandIns.Seed("api/dispense/facilities", new { Data = new[] { "FAC1", "FAC2", "FAC3" }.Select(c => new { Name = "Home " + c, DispenseCode = c }), Total = 3 });
-            var patients = Get(prefix + "/patients");
+            var patients = StandIns.Get(prefix + "/patients");
             var scripts = KeepAge(prefix + "/scripts");
 
             Run(system, StandIns.NewEngine(), "load");
@@ -110,7 +98,7 @@ namespace DispenseWindowsService.Tests
             StandIns.Seed("z/scripts", new[] { Script(101, 1, 5) });
             Run(DispensingSystem.ZDispense, engine, "load");
             Assert.Equal(5, Sent("patients/add").Length);
-            ClearRequests();
+            StandIns.ClearRequests();
             StandIns.Seed("z/scripts", new[] { Script(101, 1, 5), Script(102, 2, 5) });
 
             Run(DispensingSystem.ZDispense, engine, "load");

@@ -32,6 +32,17 @@ namespace DispenseWindowsService.Tests
             client.PostAsync(Url + "/_reset", null).Result.EnsureSuccessStatusCode();
         }
 
+        /// <summary>Forgets the requests received, keeping the seed as it is now.</summary>
+        public static void ClearRequests()
+        {
+            client.DeleteAsync(Url + "/_requests").Result.EnsureSuccessStatusCode();
+        }
+
+        public static JArray Get(string key)
+        {
+            return JArray.Parse(client.GetStringAsync(Url + "/" + key).Result);
+        }
+
         public static void Seed(string key, object value)
         {
             var content = new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
