@@ -10,16 +10,17 @@ if ! command -v mono >/dev/null; then
 fi
 { command -v moto_server && command -v aws; } >/dev/null || pip install -q 'moto[server]' awscli
 mkdir -p .standins
+# Each stand-in runs in its own session, so a Ctrl+C in the terminal stops the program alone; the EXIT trap stops them.
 started=()
 stop_standins() { [ ${#started[@]} -eq 0 ] || kill "${started[@]}" 2>/dev/null; }
 trap stop_standins EXIT
 dotnet build -nologo -v q src/DispenseWindowsService.csproj || exit 1
 dotnet build -nologo -v q stubs/server/StandInServer.csproj || exit 1
 if ! curl -s -o /dev/null 127.0.0.1:5000; then
-    moto_server -H 127.0.0.1 -p 5000 >.standins/moto.log 2>&1 & started+=($!)
+    setsid moto_server -H 127.0.0.1 -p 5000 >.standins/moto.log 2>&1 & started+=($!)
 fi
 if ! curl -s -o /dev/null 127.0.0.1:5057/_requests; then
-    (cd stubs/server && REQUESTS_DIR=../../.standins exec dotnet bin/Debug/net10.0/StandInServer.dll --urls http://127.0.0.1:5057 >../../.standins/server.log 2>&1) & started+=($!)
+    (cd stubs/server && REQUESTS_DIR=../../.standins exec setsid dotnet bin/Debug/net10.0/StandInServer.dll --urls http://127.0.0.1:5057 >../../.standins/server.log 2>&1) & started+=($!)
 fi
 for i in $(seq 60); do
     curl -s -o /dev/null 127.0.0.1:5000 && curl -s -o /dev/null 127.0.0.1:5057/_requests && break
