@@ -7,6 +7,7 @@ using ObvoVo;
 using ObvoVo.Controller;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -86,13 +87,36 @@ namespace DispenseWindowsService.Tests
             Assert.Equal(new[] { 1, 1, 2, 4, 5 }.Select(i => G + "_" + i), Ids(up["foil"], "patient_id"));
 
             StandIns.Reset();
-            Run(StandIns.NewEngine(), "refresh", "patient", "PNUMBER", "4");
+            var engine = StandIns.NewEngine();
+            Run(engine, "refresh", "patient", "PNUMBER", "4");
             up = Uploaded();
             Assert.Equal(new[] { 0, 0, 1, 0, 1, 2, 0 }, Tables.Select(t => up[t].Length));
             Assert.Equal(new[] { G + "-4" }, Ids(up["patient"]));
             Assert.Equal(G + "_3", (string)up["patient"][0]["doctor2_id"]);
             Assert.Equal(new[] { G + "-4" }, Ids(up["foil"]));
             Assert.Equal(new[] { G + "-5", G + "-6" }, Ids(up["prescription"]));
+
+            // The desktop program changes the patient in the shared local database: the next refresh sends it, once.
+            var store = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localdb.json");
+            var original = File.ReadAllText(store);
+            try
+            {
+                var db = JObject.Parse(original);
+                db["patients"].Single(p => (int)p["id"] == 4)["room"] = "C07";
+                File.WriteAllText(store, db.ToString());
+                StandIns.ClearRequests();
+                Run(engine, "refresh", "patient", "PNUMBER", "4");
+                up = Uploaded();
+                Assert.Equal(new[] { 0, 0, 1, 0, 1, 0, 0 }, Tables.Select(t => up[t].Length)); // the foil carries its patient
+                Assert.Equal(new[] { "C07", "C07" }, new[] { up["patient"][0], up["foil"][0]["Patient"] }.Select(p => (string)p["Room"]));
+                StandIns.ClearRequests();
+                Run(engine, "refresh", "patient", "PNUMBER", "4");
+                Assert.All(Uploaded().Values, bodies => Assert.Empty(bodies));
+            }
+            finally
+            {
+                File.WriteAllText(store, original);
+            }
         }
 
         [Fact]

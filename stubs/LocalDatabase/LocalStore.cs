@@ -61,6 +61,7 @@ namespace PractiPakPlus.DatabaseModels
         };
         private static StoreData data;
         private static string path;
+        private static DateTime written;
         private static Dictionary<Type, IList> tables;
 
         internal static string ConfiguredPath()
@@ -79,20 +80,23 @@ namespace PractiPakPlus.DatabaseModels
                 {
                     return;
                 }
+                DateTime stamp = File.GetLastWriteTimeUtc(file);
                 StoreData loaded = JsonConvert.DeserializeObject<StoreData>(File.ReadAllText(file), Settings);
                 tables = typeof(StoreData).GetFields().ToDictionary(f => f.FieldType.GetGenericArguments()[0], f => (IList)f.GetValue(loaded));
                 data = loaded;
                 path = file;
+                written = stamp;
             }
         }
 
+        // Re-reads the file when another program (the desktop) has changed it since it was read or written here.
         internal static List<T> Table<T>()
         {
             lock (Sync)
             {
-                if (data == null)
+                if (data == null || File.GetLastWriteTimeUtc(path) != written)
                 {
-                    Open(ConfiguredPath(), false);
+                    Open(path ?? ConfiguredPath(), true);
                 }
                 return (List<T>)tables[typeof(T)];
             }
@@ -133,6 +137,7 @@ namespace PractiPakPlus.DatabaseModels
             lock (Sync)
             {
                 File.WriteAllText(path, JsonConvert.SerializeObject(data, Settings));
+                written = File.GetLastWriteTimeUtc(path);
             }
         }
     }
