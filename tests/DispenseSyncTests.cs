@@ -33,20 +33,6 @@ namespace DispenseWindowsService.Tests
             new DispenseController(StandIns.WebApi(), engine, config, new SQSReponse { Target = "dispense", Cmd = cmd, Table = cmd == "refresh" ? "patient" : null, Payload = pairs }).HandleDispense(true);
         }
 
-        /// <summary>The seed's scripts are dated for 2026-12-18: moves them by the days since, and returns them as seeded.</summary>
-        private static JArray KeepAge(string key)
-        {
-            var scripts = StandIns.Get(key);
-            var moved = (JArray)scripts.DeepClone();
-            foreach (var s in moved)
-            {
-                var field = s["sdispdate"] != null ? "sdispdate" : "DispenseDate";
-                s[field] = ((DateTime)s[field]).Add(DateTime.Today - new DateTime(2026, 12, 18));
-            }
-            StandIns.Seed(key, moved);
-            return scripts;
-        }
-
         private static JToken Script(long patient, long number, int daysAgo)
         {
             return JToken.FromObject(new { spatno = patient, srxno = number, sdrugcode = "ATOR20", sdispdate = DateTime.Today.AddDays(-daysAgo), PatientId = "ZP-" + patient, Active = number % 2 == 1 });
@@ -74,7 +60,7 @@ namespace DispenseWindowsService.Tests
             StandIns.Reset();
             StandIns.Seed("api/dispense/facilities", new { Data = new[] { "FAC1", "FAC2", "FAC3" }.Select(c => new { Name = "Home " + c, DispenseCode = c }), Total = 3 });
             var patients = StandIns.Get(prefix + "/patients");
-            var scripts = KeepAge(prefix + "/scripts");
+            var scripts = StandIns.KeepAge(prefix + "/scripts", "sdispdate", "DispenseDate");
 
             Run(system, StandIns.NewEngine(), "load");
 

@@ -68,6 +68,7 @@ namespace DispenseWindowsService.Tests
         [Fact]
         public async Task SyncFillsLocalDatabaseAndSecondRunUpdates()
         {
+            StandIns.KeepAge("frednxt/scripts", "DispenseDate");
             Assert.True(await Controller().TryRunAutoSync(null));
             JObject db = Store();
             Assert.Equal(new long[] { 1 }, Col(db, "frednxtFacilities", "id")); // FAC3 is not a local facility

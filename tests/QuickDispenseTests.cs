@@ -16,11 +16,14 @@ namespace DispenseWindowsService.Tests
     {
         private static readonly string Reports = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reports");
 
-        private static void Run(DispensingSystem system, string key, string value)
+        public QuickDispenseTests()
         {
             StandIns.Reset();
+        }
+
+        private static void Run(DispensingSystem system, string key, string value)
+        {
             var config = StandIns.PharmacyConfig(system);
-            config.FredNXTAPIPlusURL = StandIns.Url + "/freddispenseplus";
             var sqs = new SQSReponse { Target = "qscript", Cmd = "execute", Payload = new[] { new KeyValuePair<string, string>(key, value) } };
             new QScriptController(config, StandIns.WebApi(), sqs).ProcessQScript();
         }
@@ -33,7 +36,6 @@ namespace DispenseWindowsService.Tests
         [Fact]
         public void NewMinfosScriptCodesQueuesEachValidCodeAndTheLogZipReachesTheBucket()
         {
-            StandIns.Reset();
             StandIns.Seed("sqs/api/pharconfigsqs", StandIns.PharmacyConfig(DispensingSystem.NewMinfos));
             try
             {
@@ -64,6 +66,8 @@ namespace DispenseWindowsService.Tests
         {
             if (Directory.Exists(Reports))
                 Directory.Delete(Reports, true);
+            StandIns.KeepAge("newminfos/repeats", "DateScripted");
+            StandIns.ClearRequests();
             Run(DispensingSystem.NewMinfos, "PRESCRIPTIONIDS", "N1,N2,N3,N4,N5");
             Assert.Equal(new[] { "PatientNumber=201", "PatientNumber=202" }, StandIns.Requests("newminfos/repeats").Select(r => (string)r["query"]));
             // ATOR20 of 201; AMLO5 for 202's NORV5 (same generic); PANT40. METF500 has none left, PARA500 has expired.
@@ -84,7 +88,7 @@ namespace DispenseWindowsService.Tests
         public void FredDispensePlusSendsOneBasketPerPatient()
         {
             Run(DispensingSystem.FredDispensePlus, "PRESCRIPTIONIDS", "P1,P2,P3");
-            Assert.Equal(new[] { "301,Jones,7001,7002", "302,Smith,7003" }, Posted("freddispenseplus/baskets", "$..['PatientNumber','PatientLastName','ScriptNumber']"));
+            Assert.Equal(new[] { "301,Jones,7001,7002", "302,Smith,7003" }, Posted("frednxtplus/baskets", "$..['PatientNumber','PatientLastName','ScriptNumber']"));
         }
 
         [Fact]

@@ -43,6 +43,22 @@ namespace DispenseWindowsService.Tests
             return JArray.Parse(client.GetStringAsync(Url + "/" + key).Result);
         }
 
+        /// <summary>The seed's dates are set for 2026-12-18: moves the fields of key's items by the days since, and returns the items as seeded.</summary>
+        public static JArray KeepAge(string key, params string[] fields)
+        {
+            var items = Get(key);
+            var moved = (JArray)items.DeepClone();
+            foreach (var field in fields)
+            {
+                foreach (var item in moved.Where(i => i[field] != null))
+                {
+                    item[field] = ((DateTime)item[field]).Add(DateTime.Today - new DateTime(2026, 12, 18));
+                }
+            }
+            Seed(key, moved);
+            return items;
+        }
+
         public static void Seed(string key, object value)
         {
             var content = new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
@@ -72,7 +88,7 @@ namespace DispenseWindowsService.Tests
 
         public static OIPharmacyConfigDTO PharmacyConfig(DispensingSystem system)
         {
-            var config = JsonConvert.DeserializeObject<OIPharmacyConfigDTO>(client.GetStringAsync(Url + "/sqs/api/pharconfigsqs").Result);
+            var config = JsonConvert.DeserializeObject<OIPharmacyConfigDTO>(AlnoVioCloudHelper.GetConfigFromCloud(WebApi(), Url + "/sqs/api/pharconfigsqs"));
             config.DispensingSystem = system;
             return config;
         }

@@ -85,6 +85,16 @@ app.Use(async (ctx, next) =>
             File.AppendAllText(requestsFile, record.ToJsonString(writeOptions) + "\n");
         }
     }
+    // The cloud's routes serve only the holders of a token that POST /token issued.
+    var cloud = new[] { "/api/", "/sqs/", "/external/" }.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase));
+    lock (tokens)
+    {
+        if (cloud && !tokens.Contains(ctx.Request.Headers.Authorization.ToString()))
+        {
+            ctx.Response.StatusCode = 401;
+            return;
+        }
+    }
     await next();
 });
 
@@ -173,7 +183,7 @@ app.MapGet("/{**key}", (string key, HttpContext ctx) =>
         return value is JsonArray array ? Json(new JsonArray(Matching(array, ctx.Request.Query).Select(i => i?.DeepClone()).ToArray())) : Json(value);
     }
 });
-app.MapMethods("/{**key}", new[] { "POST", "PUT" }, (string key, HttpContext ctx) =>
+app.MapPost("/{**key}", (string key, HttpContext ctx) =>
 {
     key = (key ?? "").Trim('/');
     var body = Body(ctx);
@@ -204,27 +214,7 @@ app.MapMethods("/{**key}", new[] { "POST", "PUT" }, (string key, HttpContext ctx
         {
             return Json(reply);
         }
-        return Json(new JsonObject { ["success"] = true });
-    }
-});
-app.MapDelete("/{**key}", (string key, HttpContext ctx) =>
-{
-    lock (gate)
-    {
-        if (!seed.TryGetValue((key ?? "").Trim('/'), out var value))
-        {
-            return Results.NotFound();
-        }
-        var removed = 0;
-        if (value is JsonArray array)
-        {
-            foreach (var item in Matching(array, ctx.Request.Query))
-            {
-                array.Remove(item);
-                removed++;
-            }
-        }
-        return Json(new JsonObject { ["removed"] = removed });
+        return Results.NotFound();
     }
 });
 
