@@ -209,8 +209,7 @@ app.MapPost("/{**key}", (string key, HttpContext ctx) =>
             }
             return Results.Content(body, "application/json");
         }
-        var method = ctx.Request.Method;
-        if (seed.TryGetValue(method + " /" + key, out var reply) || seed.TryGetValue(method + " " + key, out reply))
+        if (seed.TryGetValue("POST /" + key, out var reply) || seed.TryGetValue("POST " + key, out reply))
         {
             return Json(reply);
         }
