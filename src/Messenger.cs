@@ -34,12 +34,14 @@ namespace ObvoVo
             // reached.
             SessionAWSCredentials tempCredentials = GetTemporaryCredentials(sqsConfig.AccessKeyID,
                                                                             sqsConfig.SecretAccessKey);
-            // Points the client at sqsConfig.URL and the Asia Pacific (Sydney) region endpoint.
+            // Points the client at sqsConfig.URL. Setting RegionEndpoint clears ServiceURL, so the
+            // Asia Pacific (Sydney) region endpoint is set first and the URL then takes its place.
             var sqsClientConfig = new AmazonSQSConfig()
             {
-                ServiceURL = sqsConfig.URL,
-                RegionEndpoint = Amazon.RegionEndpoint.APSoutheast2
+                RegionEndpoint = Amazon.RegionEndpoint.APSoutheast2,
+                ServiceURL = sqsConfig.URL
             };
+            _client?.Dispose();
             _client = new AmazonSQSClient(tempCredentials, sqsClientConfig);
 
         }
@@ -69,32 +71,33 @@ namespace ObvoVo
             };
             var msgResponse = await _client.ReceiveMessageAsync(receiveMessageRequest);
             var msg = msgResponse.Messages.FirstOrDefault();
-            // The body is returned only when willRemove is true and a message arrived, and the
-            // message is deleted by its receipt handle first. With willRemove false the result is
-            // null even for a received message, which becomes visible on the queue again after the
-            // 60-second timeout.
+            // The body of a received message is returned, or null when none arrived. With
+            // willRemove true the message is deleted by its receipt handle first; with willRemove
+            // false it becomes visible on the queue again after the 60-second timeout.
             if (willRemove && msg != null)
             {
                 await _client.DeleteMessageAsync(response.QueueUrl, msg.ReceiptHandle);
                 return msg.Body;
             }
-            return null;
+            return msg?.Body;
         }
 
         private static SessionAWSCredentials GetTemporaryCredentials(string accessKeyId, string secretAccessKeyId)
         {
-            var stsClient = new Amazon.SecurityToken.AmazonSecurityTokenServiceClient(accessKeyId,
-                secretAccessKeyId);
-            var getSessionTokenRequest = new GetSessionTokenRequest();
-            // 7200 seconds gives a two-hour session token.
-            getSessionTokenRequest.DurationSeconds = 7200; // seconds
-            Credentials credentials =
-                stsClient.GetSessionToken(getSessionTokenRequest).Credentials;
-            var sessionCredentials =
-                new SessionAWSCredentials(credentials.AccessKeyId,
-                    credentials.SecretAccessKey,
-                    credentials.SessionToken);
-            return sessionCredentials;
+            using (var stsClient = new Amazon.SecurityToken.AmazonSecurityTokenServiceClient(accessKeyId,
+                secretAccessKeyId))
+            {
+                var getSessionTokenRequest = new GetSessionTokenRequest();
+                // 7200 seconds gives a two-hour session token.
+                getSessionTokenRequest.DurationSeconds = 7200; // seconds
+                Credentials credentials =
+                    stsClient.GetSessionToken(getSessionTokenRequest).Credentials;
+                var sessionCredentials =
+                    new SessionAWSCredentials(credentials.AccessKeyId,
+                        credentials.SecretAccessKey,
+                        credentials.SessionToken);
+                return sessionCredentials;
+            }
         }
     }
 }

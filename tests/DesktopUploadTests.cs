@@ -48,11 +48,34 @@ namespace DispenseWindowsService.Tests
             return bodies.Select(b => (string)b[key]).ToArray();
         }
 
+        /// <summary>Runs action while the shared local database holds edit's changes, as the desktop program writes them.</summary>
+        private static void WithStore(Action<JObject> edit, Action action)
+        {
+            var store = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localdb.json");
+            var original = File.ReadAllText(store);
+            try
+            {
+                var db = JObject.Parse(original);
+                edit(db);
+                File.WriteAllText(store, db.ToString());
+                action();
+            }
+            finally
+            {
+                File.WriteAllText(store, original);
+            }
+        }
+
         [Fact]
         public void Load_UploadsThePharmacyWithAllItsRecords_AndSkipsThemTheSecondTime()
         {
             var engine = StandIns.NewEngine();
-            Run(engine, "load", null);
+            // Another pharmacy's doctor in the same database is not this pharmacy's.
+            WithStore(db =>
+            {
+                ((JArray)db["pharmacies"]).Add(JObject.FromObject(new { id = 2, pharmacyGuid = Guid.NewGuid(), name = "Other Pharmacy" }));
+                ((JArray)db["doctors"]).Add(JObject.FromObject(new { id = 4, pharmacyId = 2, firstName = "Other", lastName = "Doctor" }));
+            }, () => Run(engine, "load", null));
 
             var up = Uploaded();
             Assert.Equal(new[] { 1, 2, 6, 3, 5, 7, 3 }, Tables.Select(t => up[t].Length));
@@ -68,6 +91,7 @@ namespace DispenseWindowsService.Tests
             Assert.Equal(JTokenType.Null, walter["PhotoBase64"].Type);
             Assert.Equal(new[] { G + "_2", "", "" }, new[] { "facility_id", "doctor1_id", "doctor2_id" }.Select(k => (string)walter[k]));
             Assert.Equal(new[] { 1, 1, 2, 4, 5 }.Select(i => G + "_" + i), Ids(up["foil"], "patient_id"));
+            Assert.All(up["foil"], foil => Assert.Null(foil["Patient"]["patient_id"]));
             Assert.Equal(new[] { 1, 1, 2, 3, 4, 4, 5 }.Select(i => G + "_" + i), Ids(up["prescription"], "foil_id"));
             Assert.Equal(new[] { 1, 2, 4 }.Select(i => G + "_" + i), Ids(up["medchangehistory"], "patient_id"));
             Assert.Equal(new[] { 1, 2 }, StandIns.Posted("api/notifications").Select(n => (int)n["NotificationType"]));
@@ -97,13 +121,8 @@ namespace DispenseWindowsService.Tests
             Assert.Equal(new[] { G + "-5", G + "-6" }, Ids(up["prescription"]));
 
             // The desktop program changes the patient in the shared local database: the next refresh sends it, once.
-            var store = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localdb.json");
-            var original = File.ReadAllText(store);
-            try
+            WithStore(db => db["patients"].Single(p => (int)p["id"] == 4)["room"] = "C07", () =>
             {
-                var db = JObject.Parse(original);
-                db["patients"].Single(p => (int)p["id"] == 4)["room"] = "C07";
-                File.WriteAllText(store, db.ToString());
                 StandIns.ClearRequests();
                 Run(engine, "refresh", "patient", "PNUMBER", "4");
                 up = Uploaded();
@@ -112,11 +131,7 @@ namespace DispenseWindowsService.Tests
                 StandIns.ClearRequests();
                 Run(engine, "refresh", "patient", "PNUMBER", "4");
                 Assert.All(Uploaded().Values, bodies => Assert.Empty(bodies));
-            }
-            finally
-            {
-                File.WriteAllText(store, original);
-            }
+            });
         }
 
         [Fact]

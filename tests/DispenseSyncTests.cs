@@ -7,8 +7,13 @@ using ObvoVo;
 using ObvoVo.Controller;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DispenseWindowsService.Tests
@@ -94,6 +99,76 @@ namespace DispenseWindowsService.Tests
             Assert.Equal(new[] { "2" }, Uploaded("scripts/add", "SRxno"));
             Assert.Equal(2, Sent("facility/update-patients").Length);
             Assert.Contains("Skipping uploading Script: 1 as it had already been uploaded before", log.Logs);
+        }
+
+        [Fact]
+        public void ABatchOfScriptsTheCloudRefusedIsSentAgainByTheNextLoad()
+        {
+            StandIns.Reset();
+            StandIns.Seed("z/scripts", Enumerable.Range(1, 150).Select(n => Script(101, n, 5)));
+            var engine = StandIns.NewEngine();
+            var webApi = StandIns.WebApi();
+            using (var cloud = new RefusingCloud("/api/dispense/scripts/add", 2))
+            {
+                webApi.URL = RefusingCloud.Url;
+                new DispenseController(webApi, engine, StandIns.PharmacyConfig(DispensingSystem.ZDispense), new SQSReponse { Target = "dispense", Cmd = "load" }).HandleDispense(true);
+            }
+            Assert.Equal(100, Sent("scripts/add").Length);
+            StandIns.ClearRequests();
+
+            Run(DispensingSystem.ZDispense, engine, "load");
+
+            Assert.Equal(Enumerable.Range(101, 50).Select(n => n.ToString()), Sent("scripts/add").Select(x => (string)x["SRxno"]));
+        }
+
+        /// <summary>
+        /// A cloud that answers 500 to the given POST of a path, and hands every other request on to the stand-in server.
+        /// </summary>
+        private sealed class RefusingCloud : IDisposable
+        {
+            public const string Url = "http://127.0.0.1:5058";
+            private readonly HttpListener listener = new HttpListener();
+
+            public RefusingCloud(string path, int refused)
+            {
+                listener.Prefixes.Add(Url + "/");
+                listener.Start();
+                int posts = 0;
+                Task.Run(async () =>
+                {
+                    using (var client = new HttpClient())
+                    {
+                        while (listener.IsListening)
+                        {
+                            var context = await listener.GetContextAsync();
+                            var request = context.Request;
+                            if (request.HttpMethod == "POST" && request.Url.AbsolutePath == path && ++posts == refused)
+                            {
+                                context.Response.StatusCode = 500;
+                                context.Response.Close();
+                                continue;
+                            }
+                            var forward = new HttpRequestMessage(new HttpMethod(request.HttpMethod), StandIns.Url + request.RawUrl);
+                            forward.Headers.TryAddWithoutValidation("Authorization", request.Headers["Authorization"]);
+                            if (request.HasEntityBody)
+                            {
+                                forward.Content = new StringContent(new StreamReader(request.InputStream).ReadToEnd());
+                                forward.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(request.ContentType);
+                            }
+                            var response = await client.SendAsync(forward);
+                            var body = await response.Content.ReadAsByteArrayAsync();
+                            context.Response.StatusCode = (int)response.StatusCode;
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.Close();
+                        }
+                    }
+                });
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using dispenseFredNXTService.Models;
 using Newtonsoft.Json.Linq;
 using ObvoVo;
 using ObvoVo.Controller;
+using ObvoVo.Models;
 using ObvoVo.SQSMessage;
 using PractiPakPlus.Data.DomainModels;
 using PractiPakPlus.DatabaseModels;
@@ -120,6 +121,15 @@ namespace DispenseWindowsService.Tests
         private static void Imported(string number, int month)
         {
             new VPB_History { PatientId = 1, ScriptNumber = number, DispenseDate = new DateTime(2026, month, 1) }.SmartSave();
+        }
+
+        [Fact]
+        public async Task AManualSyncOfDoctorsAloneStoresTheDoctors()
+        {
+            await Controller().StartSync(null, null, new SyncOptions { IsSyncDoctor = true }, null);
+            JObject db = Store();
+            Assert.Equal(new long[] { 11, 12, 13 }, Col(db, "frednxtDoctors", "id"));
+            Assert.Empty(db["frednxtPatients"]);
         }
 
         [Fact]

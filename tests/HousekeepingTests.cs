@@ -92,5 +92,31 @@ namespace DispenseWindowsService.Tests
                 run.Stop();
             }
         }
+
+        [Fact]
+        public void AStoredScheduledTaskThatFailsIsLoggedAndRunsAgain()
+        {
+            StandIns.Reset();
+            StandIns.Seed("sqs/api/pharconfigsqs", null);
+            var task = new global::ObvoVo.SQSReponse { Target = "dispense", Cmd = "load", ScheduleTaskId = "task-2", Interval = 1000 };
+            using (var run = new ProgramRun(folder =>
+            {
+                using (var engine = new DBreezeEngine(Path.Combine(folder, "data")))
+                using (var tx = engine.GetTransaction())
+                {
+                    tx.Insert("schedule_task", task.ScheduleTaskId, JsonConvert.SerializeObject(task));
+                    tx.Commit();
+                }
+            }))
+            {
+                // Without a pharmacy configuration the run throws.
+                run.WaitFor("ZAPIController..ctor");
+                StandIns.Reset();
+                run.WaitFor("Update patients list of facility", "Pharmacy config fetched succeed!");
+                Assert.NotEmpty(StandIns.Requests("api/dispense/patients/add"));
+                Process(run, "{\"Target\":\"dbreeze\",\"Cmd\":\"clear\",\"Table\":\"schedule_task\"}");
+                run.Stop();
+            }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using ObvoVo.Helper;
 using Xunit;
 
 namespace DispenseWindowsService.Tests
@@ -94,6 +95,23 @@ namespace DispenseWindowsService.Tests
             Assert.Single(StandIns.Requests("sqs/api/pharconfigsqs"));
             var status = StandIns.Requests("api/pharmacies/sync-status").Select(r => (string)r["query"]).ToArray();
             Assert.Equal(new[] { "IsSynced=True&Version=1.0.0", "IsSynced=False&Version=1.0.0" }, status);
+        }
+
+        [Fact]
+        public void AFetchThatKeepsTheMessageStillReturnsIt()
+        {
+            var queue = "peek-" + Guid.NewGuid().ToString("N");
+            StandIns.Send("{\"Target\":\"dbreeze\",\"Cmd\":\"clear\"}", queue);
+            var messenger = new global::ObvoVo.Messenger(new global::ObvoVo.SQSConfig
+            {
+                URL = global::ObvoVo.DataSettingsManager.AWSHostLink,
+                AccessKeyID = EncryptHelper.DecryptString(global::ObvoVo.DataSettingsManager.AWSAccessKey),
+                SecretAccessKey = EncryptHelper.DecryptString(global::ObvoVo.DataSettingsManager.AWSSecretKey),
+                AWSSQSOwnerAccountId = EncryptHelper.DecryptString(global::ObvoVo.DataSettingsManager.AWSSQSOwnerAccountId),
+                AWSSQSQueue = queue
+            });
+
+            Assert.Equal("{\"Target\":\"dbreeze\",\"Cmd\":\"clear\"}", messenger.FetchMessageFromSQS().Result);
         }
 
         [Fact]

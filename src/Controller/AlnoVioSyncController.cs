@@ -157,7 +157,7 @@ namespace ObvoVo.Controller
             }
             finally
             {
-                AlnoVioCloudHelper.SendNotification(webApiConfig, NotificationType.DataMigrationComplete, "Data Migration Process Completed", "");
+                AlnoVioCloudHelper.SendNotification(webApiConfig, NotificationType.DataMigrationComplete, "Data Migration Process Completed", string.Join(Environment.NewLine, listNotifications));
             }
         }
 
@@ -234,7 +234,7 @@ namespace ObvoVo.Controller
                     jObject["id"] = $"{pharmacyGuid}-{jObject["Id"]}";
 
                     // Look for pharmacy
-                    if (sqsReponse.Table == "pharmacy")
+                    if (sqsReponse.Table.ToLower() == "pharmacy")
                     {
                         //Modify other primary key
                         jObject["id"] = $"{pharmacyGuid}-{jObject["ID"]}";
@@ -242,7 +242,7 @@ namespace ObvoVo.Controller
                         tableName = $"Pharmacy: {jObject["Name"]}, Id: {jObject["ID"]}";
                     }
 
-                    if (sqsReponse.Table == "patient" && !string.IsNullOrEmpty(jObject["PhotoSync"].ToString()))
+                    if (sqsReponse.Table.ToLower() == "patient" && !string.IsNullOrEmpty(jObject["PhotoSync"].ToString()))
                     {
                         // Convert Photo From Byte to Base64 String
                         jObject["PhotoBase64"] = Convert.ToBase64String((byte[])jObject["PhotoSync"]);
@@ -251,7 +251,7 @@ namespace ObvoVo.Controller
                     string json = JsonConvert.SerializeObject(jObject);
 
                     // Look for table
-                    switch (sqsReponse.Table)
+                    switch (sqsReponse.Table.ToLower())
                     {
                         case "facility":
                             tableName = $"{tableName}: {jObject["Name"]}";
@@ -276,7 +276,7 @@ namespace ObvoVo.Controller
 
                             strExtJSON = string.Format(strExtJSON, arrParam) + "}";
 
-                            json = json.Replace("}", strExtJSON);
+                            json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                             tableName = $"{tableName}: {jObject["Fullname"]}, Id: {jObject["Id"]}";
 
@@ -285,7 +285,7 @@ namespace ObvoVo.Controller
                         case "foil":
                             strExtJSON = string.Format(",\"patient_id\": \"{0}_{1}\" ", pharmacyGuid, jObject["Patient"]["Id"]) + "}";
 
-                            json = json.Replace("}", strExtJSON);
+                            json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                             tableName = $"{tableName}: {jObject["Label"]}, Id: {jObject["Id"]}";
 
@@ -294,7 +294,7 @@ namespace ObvoVo.Controller
                         case "prescription":
                             strExtJSON = string.Format(",\"patient_id\": \"{0}_{1}\",  \"foil_id\":\"{0}_{2}\" ", pharmacyGuid, jObject["PatientId"], jObject["FoilId"]) + "}";
 
-                            json = json.Replace("}", strExtJSON);
+                            json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                             tableName = $"{tableName}: {jObject["Id"]}";
 
@@ -513,7 +513,7 @@ namespace ObvoVo.Controller
                         (patient.Doctor2 != null) ? pharmacy.PharmacyGuid.ToString() + "_" + patient.Doctor2.Id.ToString() : "") + "}";
 
 
-                    json = json.Replace("}", strExtJSON);
+                    json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                     string strOutput = "";
 
@@ -562,7 +562,7 @@ namespace ObvoVo.Controller
 
                     string strExtJSON = string.Format(",\"patient_id\": \"{0}_{1}\" ", pharmacy.PharmacyGuid, patient.Id) + "}";
 
-                    json = json.Replace("}", strExtJSON);
+                    json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                     string strOutput = "";
 
@@ -608,7 +608,7 @@ namespace ObvoVo.Controller
 
                 string strExtJSON = string.Format(",\"patient_id\": \"{0}_{1}\",  \"foil_id\":\"{0}_{2}\" ", pharmacy.PharmacyGuid, patient.Id, foil.Id) + "}";
 
-                json = json.Replace("}", strExtJSON);
+                json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                 string strOutput = "";
 
@@ -683,8 +683,8 @@ namespace ObvoVo.Controller
                 // URL endpoint withe extension table name
                 string URLEndPoint = string.Format("{0}/{1}", this.webApiConfig.URL, "external/api/doctor/add");
 
-                // Get all doctors
-                PractiPakPlus.DatabaseModels.Doctor[] doctors = PractiPakPlus.DatabaseModels.Doctor.FindAll();
+                // Get all doctors of the pharmacy
+                PractiPakPlus.DatabaseModels.Doctor[] doctors = PractiPakPlus.DatabaseModels.Doctor.FindByPharmacyGuid(pharmacy.PharmacyGuid);
 
                 if (doctors != null && doctors.Length > 0)
                 {
@@ -746,7 +746,7 @@ namespace ObvoVo.Controller
                     (patient.Doctor2 != null) ? pharmacy.PharmacyGuid.ToString() + "_" + patient.Doctor2.Id.ToString() : "") + "}";
 
 
-                json = json.Replace("}", strExtJSON);
+                json = json.Substring(0, json.Length - 1) + strExtJSON;
 
                 string strOutput = "";
 

@@ -110,6 +110,10 @@ namespace ObvoVo.Controller
             {
                 logger.Error(ex.ToString());
             }
+            finally
+            {
+                _dispenseIntegrationHelper.CloseDispense();
+            }
         }
 
         private async Task<List<string>> ImportPatientsScripts()
@@ -120,9 +124,12 @@ namespace ObvoVo.Controller
             try
             {
                 var listFacility = AlnoVioCloudHelper.GetDispensebleFacilityFromCloud(webApiConfig);
-                logger.Info("Found " + listFacility.Count + " facilities");
+                logger.Info("Found " + (listFacility?.Count ?? 0) + " facilities");
                 if (listFacility == null || !listFacility.Any())
+                {
                     logger.Error("Unable to process with dispense because of null or no available facility");
+                    return listStatus.ToList();
+                }
                 var listFacilityDispenseCode = listFacility.Where(x => !string.IsNullOrEmpty(x.DispenseCode)).Select(x => x.DispenseCode).Distinct().ToList();
                 foreach (var facilityDispenseCode in listFacilityDispenseCode)
                 {
@@ -163,7 +170,6 @@ namespace ObvoVo.Controller
                                 var fredPatDet = ImportFromDispensingHelper.LoadPatDet(dataRowDetails);
                                 inHospital = fredPatDet.Active == "Y";
                                 patDto.Notes = fredPatDet.Notes;
-                                patDto.Allergy = fredPatDet.Allergy;
                                 if (string.IsNullOrEmpty(patDto.Allergy))
                                 {
                                     patDto.Allergy = fredPatDet.Allergy.Left(250);
@@ -367,7 +373,6 @@ namespace ObvoVo.Controller
                                         patDto.Deceased = false;
                                     }
                                     patDto.Notes = fredPatDet.Notes;
-                                    patDto.Allergy = fredPatDet.Allergy;
                                     if (string.IsNullOrEmpty(patDto.Allergy))
                                     {
                                         patDto.Allergy = fredPatDet.Allergy.Left(250);
@@ -401,25 +406,28 @@ namespace ObvoVo.Controller
                             // Scripts
                             var patientCode = pharConfig.DispensingSystem == DispensingSystem.ZSystem ? dataRow.ToZ("PatientId") : null;
                             var table = _dispenseIntegrationHelper.LoadScriptsDispensed(patDto.PatNumber, GetScriptLookbackDays(), patientCode);
-                            foreach (DataRow drScript in table.Rows.Cast<DataRow>().ToList())
+                            if (table != null)
                             {
-                                var script = new ScriptDTO(drScript);
-                                var drug = new DrugDTO
+                                foreach (DataRow drScript in table.Rows.Cast<DataRow>().ToList())
                                 {
-                                    GenericCode = script.SGenCode,
-                                    DrugCode = script.SDrugCode,
-                                    Description = script.SDrugDesc,
-                                    Status = script.SStatus,
-                                    DrugName = drScript.ToZ("SDRUGDESC"),
-                                    Schedule = drScript.ToZ("SCHEDULE"),
-                                    PackSize = drScript.ToI("PACKSIZE"),
-                                    APNList = drScript.ToZ("BARCODE"),
-                                    Strength = drScript.ToZ("STRENGTH"),
-                                };
-                                script.SDrug = drug;
-                                script.FullNamePatient = patDto.FirstName + " " + patDto.LastName;
-                                script.DispensingSystem = pharConfig.DispensingSystem;
-                                listScriptDTO.Add(script);
+                                    var script = new ScriptDTO(drScript);
+                                    var drug = new DrugDTO
+                                    {
+                                        GenericCode = script.SGenCode,
+                                        DrugCode = script.SDrugCode,
+                                        Description = script.SDrugDesc,
+                                        Status = script.SStatus,
+                                        DrugName = drScript.ToZ("SDRUGDESC"),
+                                        Schedule = drScript.ToZ("SCHEDULE"),
+                                        PackSize = drScript.ToI("PACKSIZE"),
+                                        APNList = drScript.ToZ("BARCODE"),
+                                        Strength = drScript.ToZ("STRENGTH"),
+                                    };
+                                    script.SDrug = drug;
+                                    script.FullNamePatient = patDto.FirstName + " " + patDto.LastName;
+                                    script.DispensingSystem = pharConfig.DispensingSystem;
+                                    listScriptDTO.Add(script);
+                                }
                             }
                         }
                         else
@@ -595,7 +603,7 @@ namespace ObvoVo.Controller
                 int syncedNumber = 0;
                 var ordered = scripts.OrderBy(x => x.SDispDate);
                 var uploadList = new List<ScriptDTO>();
-                var cacheHash = new Dictionary<string, string>();
+                var cacheHash = new Dictionary<string, ScriptDTO>();
                 using (var tx = engine.GetTransaction())
                 {
                     var cache = tx.SelectForward<string, string>("script").ToDictionary(t => t.Key, t => t.Value);
@@ -610,7 +618,7 @@ namespace ObvoVo.Controller
                         }
                         uploadList.Add(item);
                         if (!cacheHash.ContainsKey(scriptHash))
-                            cacheHash.Add(scriptHash, scriptHash);
+                            cacheHash.Add(scriptHash, item);
                     }
                 }
                 while (uploadList.Any())
@@ -626,9 +634,9 @@ namespace ObvoVo.Controller
                         logger.Info(response);
                         using (var tx = engine.GetTransaction())
                         {
-                            foreach (var key in cacheHash)
+                            foreach (var key in cacheHash.Where(x => list.Contains(x.Value)))
                             {
-                                tx.Insert("script", key.Key, key.Value);
+                                tx.Insert("script", key.Key, key.Key);
                             }
                             tx.Commit();
                         }
@@ -860,6 +868,8 @@ namespace ObvoVo.Controller
                     }
                     scriptNumbers = scriptNumbers.Skip(10).ToList();
                 }
+
+                _dispenseIntegrationHelper.CloseDispense();
             }
         }
     }

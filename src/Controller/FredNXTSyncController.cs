@@ -176,7 +176,7 @@ namespace ObvoVo.Controller
             {
                 if (!options.IsAuto)
                 {
-                    if (!options.IsSyncPatient)
+                    if (!options.IsSyncPatient && !options.IsSyncDoctor && !options.IsSyncDrug)
                     {
                         RaiseMessage("Please select at least one item to sync");
                         return;

@@ -104,7 +104,8 @@ namespace ObvoVo.Controller
 
         public List<ZQScript> GetBaseQscriptByPrescriptionIds(List<string> prescriptionIds)
         {
-            return JsonConvert.DeserializeObject<List<ZQScript>>(JsonConvert.DeserializeObject(GetQscriptByPrescriptionIds(prescriptionIds)).ToString());
+            var data = GetQscriptByPrescriptionIds(prescriptionIds);
+            return data == null ? null : JsonConvert.DeserializeObject<List<ZQScript>>(JsonConvert.DeserializeObject(data).ToString());
         }
 
         public List<DWQScript> GetDWScriptByPrescriptionIds(List<string> prescriptionIds)
@@ -114,7 +115,7 @@ namespace ObvoVo.Controller
 
         public List<FredDispensePlusQScript> GetFredDispensePluQScriptByPrescriptionIds(List<string> prescriptionIds)
         {
-            logger.Info("PrescriptionIds: " + prescriptionIds);
+            logger.Info("PrescriptionIds: " + string.Join(",", prescriptionIds));
             var data = GetQscriptByPrescriptionIds(prescriptionIds);
 
             logger.Info(data);
@@ -211,80 +212,87 @@ namespace ObvoVo.Controller
                         var qscriptMonitor = QScriptMonitor.Instance;
                         qscriptMonitor.Configuration(_pharConfig);
                         qscriptMonitor.WatchDoRptChange(false);
-                        qscriptMonitor.Reset();
-                        SendConfigToQscriptMonitor();
-                        var alnoVioSyncFredQscript = new AlnoVioSyncFredQscript(_pharConfig.FredDataBaseFolder, _pharConfig.PathForDORPTS);
-                        alnoVioSyncFredQscript.Reset();
-                        var isNORPTPRN_DATPresent = alnoVioSyncFredQscript.IsNORPTPRN_DATPresent();
-                        var fredQscript = GetFredQscriptByPrescriptionIds(prescriptionIds);
-                        if (fredQscript != null && fredQscript.Count > 0)
+                        try
                         {
-                            qscriptMonitor.WakeQScriptMonitorUp();
-                        }
-                        var scriptSavedCount = 0;
-                        _dispenseIntegrationHelper.ConnectToDispense();
-
-                        var repeatInfos = new List<RepeatInfo>();
-
-                        foreach (var script in fredQscript)
-                        {
-                            var repeatInformation = alnoVioSyncFredQscript.GetRepeatInformation(
-                                script.ExternalPatientId,
-                                script.DrugCode,
-                                null,
-                                script.GenericCode,
-                                _turnOnQuickDispense,
-                                script.MonthToExpireDrug);
-
-                            if (repeatInformation == null || string.IsNullOrEmpty(repeatInformation.RepeatCode))
+                            qscriptMonitor.Reset();
+                            SendConfigToQscriptMonitor();
+                            var alnoVioSyncFredQscript = new AlnoVioSyncFredQscript(_pharConfig.FredDataBaseFolder, _pharConfig.PathForDORPTS);
+                            alnoVioSyncFredQscript.Reset();
+                            var isNORPTPRN_DATPresent = alnoVioSyncFredQscript.IsNORPTPRN_DATPresent();
+                            var fredQscript = GetFredQscriptByPrescriptionIds(prescriptionIds);
+                            if (fredQscript != null && fredQscript.Count > 0)
                             {
-                                logger.Error("Error getting repeat information for patient {PatientNumber}, drug {DrugCode}", 
-                                    script.ExternalPatientId, script.DrugCode);
-                                continue;
+                                qscriptMonitor.WakeQScriptMonitorUp();
                             }
+                            var scriptSavedCount = 0;
+                            _dispenseIntegrationHelper.ConnectToDispense();
 
-                            var repeatInfo = new RepeatInfo
-                            {
-                                PatientNumber = script.ExternalPatientId,
-                                RepeatCode = repeatInformation.RepeatCode
-                            };
-                            
-                            repeatInfos.Add(repeatInfo);
-                        }
+                            var repeatInfos = new List<RepeatInfo>();
 
-                        foreach (var repeatInfo in repeatInfos)
-                        {
-                            try
+                            foreach (var script in fredQscript)
                             {
-                                if (alnoVioSyncFredQscript.Save(repeatInfo.PatientNumber, 
-                                                             repeatInfo.RepeatCode))
+                                var repeatInformation = alnoVioSyncFredQscript.GetRepeatInformation(
+                                    script.ExternalPatientId,
+                                    script.DrugCode,
+                                    null,
+                                    script.GenericCode,
+                                    _turnOnQuickDispense,
+                                    script.MonthToExpireDrug);
+
+                                if (repeatInformation == null || string.IsNullOrEmpty(repeatInformation.RepeatCode))
                                 {
-                                    scriptSavedCount++;
-                                    qscriptMonitor.UpdateQScriptInfo(repeatInfos.Count, scriptSavedCount);
+                                    logger.Error("Error getting repeat information for patient {PatientNumber}, drug {DrugCode}", 
+                                        script.ExternalPatientId, script.DrugCode);
+                                    continue;
                                 }
-                                else
-                                {
-                                    logger.Warn("Failed to save script for patient {PatientNumber}", repeatInfo.PatientNumber);
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                logger.Error(ex, "Error saving script for patient {PatientNumber}", repeatInfo.PatientNumber);
-                            }
-                            
-                            // Small delay between processing scripts to prevent file conflicts
-                            System.Threading.Thread.Sleep(SCRIPT_PROCESSING_DELAY_MS);
-                        }
 
-                        qscriptMonitor.GetDoRepeats();
-                        qscriptMonitor.WatchDoRptChange(true);
-                        if (isNORPTPRN_DATPresent)
-                        {
-                            alnoVioSyncFredQscript.makeSureNORPTPRN_DATExists();
+                                var repeatInfo = new RepeatInfo
+                                {
+                                    PatientNumber = script.ExternalPatientId,
+                                    RepeatCode = repeatInformation.RepeatCode
+                                };
+                                
+                                repeatInfos.Add(repeatInfo);
+                            }
+
+                            foreach (var repeatInfo in repeatInfos)
+                            {
+                                try
+                                {
+                                    if (alnoVioSyncFredQscript.Save(repeatInfo.PatientNumber, 
+                                                                 repeatInfo.RepeatCode))
+                                    {
+                                        scriptSavedCount++;
+                                        qscriptMonitor.UpdateQScriptInfo(repeatInfos.Count, scriptSavedCount);
+                                    }
+                                    else
+                                    {
+                                        logger.Warn("Failed to save script for patient {PatientNumber}", repeatInfo.PatientNumber);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    logger.Error(ex, "Error saving script for patient {PatientNumber}", repeatInfo.PatientNumber);
+                                }
+                                
+                                // Small delay between processing scripts to prevent file conflicts
+                                System.Threading.Thread.Sleep(SCRIPT_PROCESSING_DELAY_MS);
+                            }
+
+                            if (isNORPTPRN_DATPresent)
+                            {
+                                alnoVioSyncFredQscript.makeSureNORPTPRN_DATExists();
+                            }
+                            else
+                            {
+                                alnoVioSyncFredQscript.makeSureNORPTPRN_DATNotPresent();
+                            }
                         }
-                        else
+                        finally
                         {
-                            alnoVioSyncFredQscript.makeSureNORPTPRN_DATNotPresent();
+                            _dispenseIntegrationHelper.CloseDispense();
+                            qscriptMonitor.GetDoRepeats();
+                            qscriptMonitor.WatchDoRptChange(true);
                         }
                     }
                     if (_pharConfig.DispensingSystem == DispensingSystem.NewMinfos)

@@ -125,24 +125,25 @@ namespace ObvoVo.Controller
 
         private List<DoRpt> LoadDoRepeatData()
         {
-            OleDbConnection conn = GetConnection(_pharmacyConfig.PathForDORPTS);
-            conn.Open();
-            OleDbCommand command = conn.CreateCommand();
-            List<DoRpt> doRpts = new List<DoRpt>();
-            string sql = string.Format("SELECT DPATNO, DRPTNO FROM DORPTS");
-            command.CommandText = sql;
-            OleDbDataReader reader = command.ExecuteReader();
-
-            while (reader.Read())
+            using (OleDbConnection conn = GetConnection(_pharmacyConfig.PathForDORPTS))
             {
-                DoRpt doRpt = new DoRpt();
-                doRpt.DPATNO = decimal.ToInt32(reader.GetDecimal(0));
-                doRpt.DRPTNO = reader.GetString(1);
-                doRpts.Add(doRpt);
+                conn.Open();
+                OleDbCommand command = conn.CreateCommand();
+                List<DoRpt> doRpts = new List<DoRpt>();
+                string sql = string.Format("SELECT DPATNO, DRPTNO FROM DORPTS");
+                command.CommandText = sql;
+                using (OleDbDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        DoRpt doRpt = new DoRpt();
+                        doRpt.DPATNO = decimal.ToInt32(reader.GetDecimal(0));
+                        doRpt.DRPTNO = reader.GetString(1);
+                        doRpts.Add(doRpt);
+                    }
+                }
+                return doRpts;
             }
-
-            reader.Close();
-            return doRpts;
         }
 
         private int CountDoRepeatData()
@@ -151,13 +152,15 @@ namespace ObvoVo.Controller
 
             try
             {
-                OleDbConnection conn = GetConnection(_pharmacyConfig.PathForDORPTS);
-                conn.Open();
-                OleDbCommand command = conn.CreateCommand();
-                List<DoRpt> doRpts = new List<DoRpt>();
-                string sql = string.Format("SELECT COUNT(*) FROM DORPTS");
-                command.CommandText = sql;
-                quantity = (decimal)command.ExecuteScalar();
+                using (OleDbConnection conn = GetConnection(_pharmacyConfig.PathForDORPTS))
+                {
+                    conn.Open();
+                    OleDbCommand command = conn.CreateCommand();
+                    List<DoRpt> doRpts = new List<DoRpt>();
+                    string sql = string.Format("SELECT COUNT(*) FROM DORPTS");
+                    command.CommandText = sql;
+                    quantity = (decimal)command.ExecuteScalar();
+                }
             }
             catch (Exception ex)
             {
@@ -169,59 +172,61 @@ namespace ObvoVo.Controller
 
         private void GetQscriptInfoFromFred(DoRpt doRpt, int remaining)
         {
-            OleDbConnection conn = GetConnection(_pharmacyConfig.FredDataBaseFolder);
-            conn.Open();
-            OleDbCommand command = conn.CreateCommand();
-
-            if(doRpt != null)
+            using (OleDbConnection conn = GetConnection(_pharmacyConfig.FredDataBaseFolder))
             {
-                string queryPatientName = string.Format("SELECT PFIRSTNAME, PSURNAME  FROM PATIENT WHERE PNUMBER = {0}", doRpt.DPATNO);
-                command.CommandText = queryPatientName;
-                OleDbDataReader patientReader = command.ExecuteReader();
+                conn.Open();
+                OleDbCommand command = conn.CreateCommand();
 
-                if (patientReader.Read())
+                if(doRpt != null)
                 {
-                    _monitorInfo.PatientName = string.Format("{0}, {1}", patientReader.GetString(0).Trim(), patientReader.GetString(1).Trim());
+                    string queryPatientName = string.Format("SELECT PFIRSTNAME, PSURNAME  FROM PATIENT WHERE PNUMBER = {0}", doRpt.DPATNO);
+                    command.CommandText = queryPatientName;
+                    OleDbDataReader patientReader = command.ExecuteReader();
+
+                    if (patientReader.Read())
+                    {
+                        _monitorInfo.PatientName = string.Format("{0}, {1}", patientReader.GetString(0).Trim(), patientReader.GetString(1).Trim());
+                    }
+
+                    patientReader.Close();
+
+                    string query = string.Format("SELECT SRXNO, SRPTNO, SDRUGDESC, SALTDESC, SSIGS, SMAXDISP, SDISPNO, SQTY, SDRUGCODE, SSTATUS FROM SCRIPT WHERE SPATNO = {0} AND SRPTNO = ?", doRpt.DPATNO);
+                    command.CommandText = query;
+                    command.Parameters.AddWithValue("?", doRpt.DRPTNO);
+                    OleDbDataReader reader = command.ExecuteReader();
+
+                    if (reader.Read())
+                    {
+                        _monitorInfo.OriginRx = reader.GetDecimal(0);
+                        _monitorInfo.DrugName = string.Format("{0} ({1})", reader.GetString(2).ToZ(), reader.GetString(8).ToZ());
+                        _monitorInfo.DrugDirection = reader.GetString(4).Trim();
+                        _monitorInfo.Repeats = string.Format("{0}/{1}", reader.GetDecimal(5), reader.GetDecimal(6));
+                        _monitorInfo.Quantity = reader.GetDecimal(7);
+
+                        string scriptType = reader.GetString(9).Trim();
+                        if (scriptType == "A")
+                        {
+                            _monitorInfo.ScriptType = "Active";
+                        }
+                        else if (scriptType == "D")
+                        {
+                            _monitorInfo.ScriptType = "Deferred";
+                        }
+                        else if (scriptType == "O")
+                        {
+                            _monitorInfo.ScriptType = "Owing";
+                        }
+                        else
+                        {
+                            _monitorInfo.ScriptType = "";
+                        }
+                    }
+
+                    reader.Close();
+
+                    conn.Close();
+                    _monitorInfo.Remaining = remaining;
                 }
-
-                patientReader.Close();
-
-                string query = string.Format("SELECT SRXNO, SRPTNO, SDRUGDESC, SALTDESC, SSIGS, SMAXDISP, SDISPNO, SQTY, SDRUGCODE, SSTATUS FROM SCRIPT WHERE SPATNO = {0} AND SRPTNO = ?", doRpt.DPATNO);
-                command.CommandText = query;
-                command.Parameters.AddWithValue("?", doRpt.DRPTNO);
-                OleDbDataReader reader = command.ExecuteReader();
-
-                if (reader.Read())
-                {
-                    _monitorInfo.OriginRx = reader.GetDecimal(0);
-                    _monitorInfo.DrugName = string.Format("{0} ({1})", reader.GetString(2).ToZ(), reader.GetString(8).ToZ());
-                    _monitorInfo.DrugDirection = reader.GetString(4).Trim();
-                    _monitorInfo.Repeats = string.Format("{0}/{1}", reader.GetDecimal(5), reader.GetDecimal(6));
-                    _monitorInfo.Quantity = reader.GetDecimal(7);
-
-                    string scriptType = reader.GetString(9).Trim();
-                    if (scriptType == "A")
-                    {
-                        _monitorInfo.ScriptType = "Active";
-                    }
-                    else if (scriptType == "D")
-                    {
-                        _monitorInfo.ScriptType = "Deferred";
-                    }
-                    else if (scriptType == "O")
-                    {
-                        _monitorInfo.ScriptType = "Owing";
-                    }
-                    else
-                    {
-                        _monitorInfo.ScriptType = "";
-                    }
-                }
-
-                reader.Close();
-
-                conn.Close();
-                _monitorInfo.Remaining = remaining;
             }
         }
 

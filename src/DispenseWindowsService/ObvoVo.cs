@@ -198,9 +198,9 @@ namespace DispenseWindowsService
                         {
                             var sqsReponse = JsonConvert.DeserializeObject<SQSReponse>(row.Value);
                             // Each persisted task gets its own endless background loop. The loop
-                            // runs ProcessUploadData outside syncTaskGate, then sleeps for the
-                            // task's Interval. It checks at the top of each pass whether its key
-                            // still exists.
+                            // runs ProcessUploadData outside syncTaskGate, logs a run that throws,
+                            // then sleeps for the task's Interval. It checks at the top of each
+                            // pass whether its key still exists.
                             Task.Factory.StartNew(() =>
                             {
                                 while (true)
@@ -215,7 +215,14 @@ namespace DispenseWindowsService
                                             break;
                                         }
                                     }
-                                    ProcessUploadData(sqsReponse);
+                                    try
+                                    {
+                                        ProcessUploadData(sqsReponse);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        logger.Error(ex.ToString());
+                                    }
                                     Thread.Sleep(sqsReponse.Interval);
                                 }
                             });
@@ -350,6 +357,12 @@ namespace DispenseWindowsService
                 if (!lockTaken)
                 {
                     logger.Info("Skip scheduled dispense sync because another sync task is running.");
+                    return;
+                }
+
+                if (pharmacyConfig == null)
+                {
+                    logger.Info("Skip scheduled dispense sync because the pharmacy configuration is not loaded yet.");
                     return;
                 }
 
@@ -603,9 +616,9 @@ namespace DispenseWindowsService
         }
 
         /// <summary>
-        /// Disposes the FredNXT timer, reports the service as no longer syncing and deletes the
-        /// service-name file. If OnStart failed early, UpdateSyncStatus logs its own error instead
-        /// of throwing.
+        /// Disposes the FredNXT timer, stops the polling, dispense and status timers, reports the
+        /// service as no longer syncing and deletes the service-name file. If OnStart failed early,
+        /// UpdateSyncStatus logs its own error instead of throwing.
         /// </summary>
         public void OnStop()
         {
@@ -615,6 +628,9 @@ namespace DispenseWindowsService
                 timer_fredNxt.Dispose();
                 timer_fredNxt = null;
             }
+            timer?.Stop();
+            timer_syncDispenseData?.Stop();
+            syncStatusTimer?.Stop();
             isSyncing = false;
             UpdateSyncStatus(isSyncing);
             RemoveServiceName();

@@ -675,7 +675,7 @@ namespace ObvoVo.Helper
 
         void IDisposable.Dispose()
         {
-
+            watcher?.Dispose();
         }
     }
 }

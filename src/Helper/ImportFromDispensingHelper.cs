@@ -98,11 +98,12 @@ namespace ObvoVo.Helper
                 var jpgFilePath = string.Format(@"{0}\..\photos\{1}.jpg", fredPakPath, p.PatNumber);
                 if(File.Exists(jpgFilePath))
                 {
-                    var photo = Image.FromFile(jpgFilePath);
-                    var ms = new MemoryStream();
-                    photo.Save(ms, ImageFormat.Jpeg);
-                    p.Photo = Convert.ToBase64String(ms.ToArray());
-                    ms.Dispose();
+                    using (var photo = Image.FromFile(jpgFilePath))
+                    using (var ms = new MemoryStream())
+                    {
+                        photo.Save(ms, ImageFormat.Jpeg);
+                        p.Photo = Convert.ToBase64String(ms.ToArray());
+                    }
                 }
             }
             catch (Exception ex)

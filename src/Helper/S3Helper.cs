@@ -90,26 +90,27 @@ namespace ObvoVo.Helper
         private static SessionAWSCredentials GetTemporaryCredentials(
             string accessKeyId, string secretAccessKeyId)
         {
-            AmazonSecurityTokenServiceClient stsClient =
+            using (AmazonSecurityTokenServiceClient stsClient =
                 new AmazonSecurityTokenServiceClient(accessKeyId,
-                    secretAccessKeyId);
+                    secretAccessKeyId))
+            {
+                GetSessionTokenRequest getSessionTokenRequest =
+                                         new GetSessionTokenRequest();
 
-            GetSessionTokenRequest getSessionTokenRequest =
-                                     new GetSessionTokenRequest();
+                // The duration can be between 900 seconds (15 minutes) and 
+                // 129600 seconds (36 hours)
+                getSessionTokenRequest.DurationSeconds = 7200; // 2 hour
 
-            // The duration can be between 900 seconds (15 minutes) and 
-            // 129600 seconds (36 hours)
-            getSessionTokenRequest.DurationSeconds = 7200; // 2 hour
+                GetSessionTokenResponse sessionTokenResponse =
+                              stsClient.GetSessionToken(getSessionTokenRequest);
 
-            GetSessionTokenResponse sessionTokenResponse =
-                          stsClient.GetSessionToken(getSessionTokenRequest);
-
-            Credentials credentials = sessionTokenResponse.Credentials;
-            var sessionCredentials =
-                new SessionAWSCredentials(credentials.AccessKeyId,
-                                          credentials.SecretAccessKey,
-                                          credentials.SessionToken);
-            return sessionCredentials;
+                Credentials credentials = sessionTokenResponse.Credentials;
+                var sessionCredentials =
+                    new SessionAWSCredentials(credentials.AccessKeyId,
+                                              credentials.SecretAccessKey,
+                                              credentials.SessionToken);
+                return sessionCredentials;
+            }
         }
 
         private string FindBucketLocation(IAmazonS3 client)

@@ -132,10 +132,10 @@ namespace ObvoVo.Models
                 }
                 catch (OleDbException ex)
                 {
-                    // If error, recreate the table with proper structure
+                    // If error, recreate the table when its structure is wrong
                     _logger.Warn("DORPTS table has incorrect structure. Error: {Error}", ex.Message);
-                    // Recreating the table drops every row already in DORPTS before the retry.
-                    RecreateDORPTSTable(conn);
+                    // Only a table missing DPATNO or DRPTNO is recreated, dropping its rows, before the retry.
+                    EnsureDORPTSTableStructure(conn);
 
                     // Try the insert again
                     using (var cmd = conn.CreateCommand())
@@ -153,9 +153,9 @@ namespace ObvoVo.Models
         }
 
         /// <summary>
-        /// Called only by Reset. If the file is missing it creates the table; otherwise it reads
-        /// the column schema and recreates the table when DPATNO or DRPTNO is absent. Only column
-        /// names are compared, not types or widths.
+        /// Called by Reset and after a failed insert. If the file is missing it creates the table;
+        /// otherwise it reads the column schema and recreates the table when DPATNO or DRPTNO is
+        /// absent. Only column names are compared, not types or widths.
         /// </summary>
         private void EnsureDORPTSTableStructure(OleDbConnection conn)
         {
