@@ -1,6 +1,7 @@
 using DBreeze;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -17,6 +18,20 @@ namespace DispenseWindowsService.Tests
         {
             StandIns.Send(command, queue);
             run.WaitFor("Waiting for new msg in SQS", "message fetched " + command);
+        }
+
+        /// <summary>Stores task in the program's DBreeze folder before it starts, as a scheduled task.</summary>
+        private static Action<string> Stored(global::ObvoVo.SQSReponse task)
+        {
+            return folder =>
+            {
+                using (var engine = new DBreezeEngine(Path.Combine(folder, "data")))
+                using (var tx = engine.GetTransaction())
+                {
+                    tx.Insert("schedule_task", task.ScheduleTaskId, JsonConvert.SerializeObject(task));
+                    tx.Commit();
+                }
+            };
         }
 
         [Fact]
@@ -71,15 +86,7 @@ namespace DispenseWindowsService.Tests
         {
             StandIns.Reset();
             var task = new global::ObvoVo.SQSReponse { Target = "sync", Cmd = "store", ScheduleTaskId = "task-1", Interval = 1000 };
-            using (var run = new ProgramRun(folder =>
-            {
-                using (var engine = new DBreezeEngine(Path.Combine(folder, "data")))
-                using (var tx = engine.GetTransaction())
-                {
-                    tx.Insert("schedule_task", task.ScheduleTaskId, JsonConvert.SerializeObject(task));
-                    tx.Commit();
-                }
-            }))
+            using (var run = new ProgramRun(Stored(task)))
             {
                 run.WaitFor("Waiting for new msg in SQS");
                 Thread.Sleep(3000);
@@ -99,15 +106,7 @@ namespace DispenseWindowsService.Tests
             StandIns.Reset();
             StandIns.Seed("sqs/api/pharconfigsqs", null);
             var task = new global::ObvoVo.SQSReponse { Target = "dispense", Cmd = "load", ScheduleTaskId = "task-2", Interval = 1000 };
-            using (var run = new ProgramRun(folder =>
-            {
-                using (var engine = new DBreezeEngine(Path.Combine(folder, "data")))
-                using (var tx = engine.GetTransaction())
-                {
-                    tx.Insert("schedule_task", task.ScheduleTaskId, JsonConvert.SerializeObject(task));
-                    tx.Commit();
-                }
-            }))
+            using (var run = new ProgramRun(Stored(task)))
             {
                 // Without a pharmacy configuration the run throws.
                 run.WaitFor("ZAPIController..ctor");
