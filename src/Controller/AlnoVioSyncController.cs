@@ -78,12 +78,12 @@ namespace ObvoVo.Controller
 
                 Guid pharmacyGuid = new Guid();
 
-                KeyValuePair<string, string> parmacyGuid = sqsReponse.Payload.FirstOrDefault(x => x.Key == "PHARMACYGUID");
+                KeyValuePair<string, string> pharmacyGuidPair = sqsReponse.Payload.FirstOrDefault(x => x.Key == "PHARMACYGUID");
 
                 // Get pharmacy guid from message or from config file 
-                if (!string.IsNullOrEmpty(parmacyGuid.Value))
+                if (!string.IsNullOrEmpty(pharmacyGuidPair.Value))
                 {
-                    pharmacyGuid = new Guid(parmacyGuid.Value);
+                    pharmacyGuid = new Guid(pharmacyGuidPair.Value);
                 }
                 else
                 {
@@ -131,11 +131,11 @@ namespace ObvoVo.Controller
                     }
                     else
                     {
-                        FredNXTSyncController fredNXTMigrationController = new FredNXTSyncController(fredConfig);
+                        FredNXTSyncController fredNXTSyncController = new FredNXTSyncController(fredConfig);
 
                         var fredNXTLastCheck = DataSettingsManager.GetFredNXTLastCheck();
 
-                        bool successAutoSync = await fredNXTMigrationController.TryRunAutoSync(fredNXTLastCheck);
+                        bool successAutoSync = await fredNXTSyncController.TryRunAutoSync(fredNXTLastCheck);
 
                         if (successAutoSync)
                             DataSettingsManager.SetFredNXTLastCheck(DateTime.Now);

@@ -150,9 +150,9 @@ namespace ObvoVo.Controller
                     {
                         if (pharConfig.DispensingSystem == DispensingSystem.MedChart || pharConfig.DispensingSystem == DispensingSystem.FredPak)
                         {
-                            var oAd = new AllergiesDataService(dictAllergies, row.ToZ("PALLERGY"));
-                            row["PALLERGY"] = oAd.Allergies;
-                            oAd.Dispose();
+                            var allergiesDataService = new AllergiesDataService(dictAllergies, row.ToZ("PALLERGY"));
+                            row["PALLERGY"] = allergiesDataService.Allergies;
+                            allergiesDataService.Dispose();
                         }
                         var patDto = ImportFromDispensingHelper.GetPatientDto(row, pharConfig.DispensingSystem);
                         if (listPatientDTO.Any(x => x.PatNumber == patDto.PatNumber))
@@ -339,9 +339,9 @@ namespace ObvoVo.Controller
 
                             if (pharConfig.DispensingSystem == DispensingSystem.MedChart || pharConfig.DispensingSystem == DispensingSystem.FredPak)
                             {
-                                var oAd = new AllergiesDataService(dictAllergies, dataRow.ToZ("PALLERGY"));
-                                dataRow["PALLERGY"] = oAd.Allergies;
-                                oAd.Dispose();
+                                var allergiesDataService = new AllergiesDataService(dictAllergies, dataRow.ToZ("PALLERGY"));
+                                dataRow["PALLERGY"] = allergiesDataService.Allergies;
+                                allergiesDataService.Dispose();
                             }
 
                             var patDto = ImportFromDispensingHelper.GetPatientDto(dataRow, pharConfig.DispensingSystem);
@@ -523,10 +523,10 @@ namespace ObvoVo.Controller
                 }
                 if (uploadList.Any())
                 {
-                    var patiendJson = JsonConvert.SerializeObject(uploadList);
-                    logger.Info("Upload Patient Request: " + patiendJson);
+                    var patientsJson = JsonConvert.SerializeObject(uploadList);
+                    logger.Info("Upload Patient Request: " + patientsJson);
                     string responseString = String.Empty;
-                    var rtn = AlnoVioCloudHelper.SendMessageToCloud(webApiConfig, url, "", patiendJson, out responseString);
+                    var rtn = AlnoVioCloudHelper.SendMessageToCloud(webApiConfig, url, "", patientsJson, out responseString);
                     logger.Info("Upload Patient Response: " + responseString);
                     if (rtn)
                     {
@@ -542,9 +542,9 @@ namespace ObvoVo.Controller
                     }
                     else
                     {
-                        foreach (var patiend in uploadList)
+                        foreach (var patient in uploadList)
                         {
-                            logger.Warn("Failed to upload Patient [" + patiend.FirstName + " " + patiend.LastName + "]");
+                            logger.Warn("Failed to upload Patient [" + patient.FirstName + " " + patient.LastName + "]");
                         }
                     }
                     if (!string.IsNullOrEmpty(responseString))

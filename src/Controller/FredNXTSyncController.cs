@@ -365,10 +365,10 @@ namespace ObvoVo.Controller
                 }
             }
 
-            List<FredNXTDispenseScript> fredScripList = await GetScriptsByPatient(fredPat.Id, dateFrom, dateTo);
-            if (fredScripList.Any())
+            List<FredNXTDispenseScript> fredScriptList = await GetScriptsByPatient(fredPat.Id, dateFrom, dateTo);
+            if (fredScriptList.Any())
             {
-                foreach (FredNXTDispenseScript fredScript in fredScripList)
+                foreach (FredNXTDispenseScript fredScript in fredScriptList)
                 {
                     UpsertScript(db, fredScript);
                 }
@@ -394,10 +394,10 @@ namespace ObvoVo.Controller
         {
             DateTime dateFrom = lastCheck;
             DateTime dateTo = lastCheck.AddDays(1);
-            List<FredNXTDispenseScript> fredScripList = await FredNXTScriptManager.GetScriptsByDate(apiURL, accessKey, subscriptionKey, dateFrom, dateTo, isFredApiKey);
-            if (fredScripList.Any())
+            List<FredNXTDispenseScript> fredScriptList = await FredNXTScriptManager.GetScriptsByDate(apiURL, accessKey, subscriptionKey, dateFrom, dateTo, isFredApiKey);
+            if (fredScriptList.Any())
             {
-                foreach (FredNXTDispenseScript fredScript in fredScripList)
+                foreach (FredNXTDispenseScript fredScript in fredScriptList)
                 {
                     UpsertScript(db, fredScript);
                 }

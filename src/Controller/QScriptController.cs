@@ -113,7 +113,7 @@ namespace ObvoVo.Controller
             return JsonConvert.DeserializeObject<List<DWQScript>>(JsonConvert.DeserializeObject(GetQscriptByPrescriptionIds(prescriptionIds)).ToString());
         }
 
-        public List<FredDispensePlusQScript> GetFredDispensePluQScriptByPrescriptionIds(List<string> prescriptionIds)
+        public List<FredDispensePlusQScript> GetFredDispensePlusQScriptByPrescriptionIds(List<string> prescriptionIds)
         {
             logger.Info("PrescriptionIds: " + string.Join(",", prescriptionIds));
             var data = GetQscriptByPrescriptionIds(prescriptionIds);
@@ -327,7 +327,7 @@ namespace ObvoVo.Controller
                                             var drugName = repeat.DrugName;
                                             var genericCode = repeat.GenericCode;
                                             var balance = repeat.Balance;
-                                            var MonthToExpireDrug = repeat.MonthToExpireDrug;
+                                            var monthToExpireDrug = repeat.MonthToExpireDrug;
                                             var drug = new Drug { Code = drugCode, GenericCode = genericCode };
 
                                             _dispenseIntegrationHelper.UpdateNewMinfosRepeatManager(repeatManager, drug, drugDtos);
@@ -361,10 +361,10 @@ namespace ObvoVo.Controller
                                             var repeatQty = repeatManager.RepeatsLeft(repeat.MonthToExpireDrug);
                                             var scriptMedication = string.Empty;
 
-                                            if (!repeatManager.OldestRepeat(MonthToExpireDrug).DrugCode.Equals(drugCode)) 
-                                                scriptMedication = repeatManager.cuiDrugName(MonthToExpireDrug);
-                                            if (string.IsNullOrEmpty(scriptMedication) && !repeatManager.OldestRepeatWithoutCheckRepeat(MonthToExpireDrug).DrugCode.Equals(drugCode))
-                                                scriptMedication = repeatManager.CuiDrugNameWithoutCheckRepeatLeft(MonthToExpireDrug);
+                                            if (!repeatManager.OldestRepeat(monthToExpireDrug).DrugCode.Equals(drugCode)) 
+                                                scriptMedication = repeatManager.cuiDrugName(monthToExpireDrug);
+                                            if (string.IsNullOrEmpty(scriptMedication) && !repeatManager.OldestRepeatWithoutCheckRepeat(monthToExpireDrug).DrugCode.Equals(drugCode))
+                                                scriptMedication = repeatManager.CuiDrugNameWithoutCheckRepeatLeft(monthToExpireDrug);
 
                                             if (repeatQty == 0)
                                             {
@@ -393,7 +393,7 @@ namespace ObvoVo.Controller
                     }
                     else if (_pharConfig.DispensingSystem == DispensingSystem.FredDispensePlus)
                     {
-                        var fredDispensePlusScript = GetFredDispensePluQScriptByPrescriptionIds(prescriptionIds);
+                        var fredDispensePlusScript = GetFredDispensePlusQScriptByPrescriptionIds(prescriptionIds);
 
                         foreach (var patientGroup in fredDispensePlusScript.GroupBy(p => p.PatientNumber, p => p, 
                             (key, g) => new { PatientNumber = key, Scripts = g.ToList() }))
@@ -485,9 +485,9 @@ namespace ObvoVo.Controller
                             _dispenseIntegrationHelper.ZApiBatchDispensing(scriptIds);
                             logger.Info("Z QScript batch dispensing completed");
                         }
-                        catch (Exception z)
+                        catch (Exception ex)
                         {
-                            logger.Error(z, "Z QScript failed for PrescriptionIds={0}", string.Join(",", prescriptionIds));
+                            logger.Error(ex, "Z QScript failed for PrescriptionIds={0}", string.Join(",", prescriptionIds));
                         }
                         finally
                         {
@@ -586,9 +586,9 @@ namespace ObvoVo.Controller
 
                 string objectStr = JsonConvert.SerializeObject(qScriptMonitor);
 
-                string fileFMQ_config = string.Format("{0}\\{1}\\{2}", Application.StartupPath, FQM_FOLDER, FQM_FILE_CONFIG);
+                string fqmConfigFile = string.Format("{0}\\{1}\\{2}", Application.StartupPath, FQM_FOLDER, FQM_FILE_CONFIG);
                 Directory.CreateDirectory(Path.Combine(Application.StartupPath, FQM_FOLDER));
-                File.WriteAllText(fileFMQ_config, objectStr);
+                File.WriteAllText(fqmConfigFile, objectStr);
             }
             catch (Exception ex)
             {

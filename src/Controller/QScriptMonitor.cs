@@ -94,11 +94,11 @@ namespace ObvoVo.Controller
                 return;
             }
 
-            var qScriptremaining = CountDoRepeatData();
-            if(_doRpts.Count > qScriptremaining)
+            var qScriptRemaining = CountDoRepeatData();
+            if(_doRpts.Count > qScriptRemaining)
             {
-                var doRpt = _doRpts.ElementAtOrDefault(_doRpts.Count - qScriptremaining - 1);
-                GetQscriptInfoFromFred(doRpt, qScriptremaining);
+                var doRpt = _doRpts.ElementAtOrDefault(_doRpts.Count - qScriptRemaining - 1);
+                GetQscriptInfoFromFred(doRpt, qScriptRemaining);
                 UpdateQscriptInfoToFile();
             }
         }

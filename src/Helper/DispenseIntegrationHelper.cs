@@ -477,8 +477,8 @@ namespace ObvoVo.Helper
         public void QueueMinfosRepeat(Repeat repeat)
         {
             logger.Info("Queue Repeat: ScriptNumber={0}, ScriptCode={1}", repeat.ScriptNumber, repeat.ScriptCode);
-            var logger2 = NLog.LogManager.GetLogger("QScript");
-            logger2.Info("Queue Repeat: ScriptNumber={0}, ScriptCode={1}", repeat.ScriptNumber, repeat.ScriptCode);
+            var qscriptLogger = NLog.LogManager.GetLogger("QScript");
+            qscriptLogger.Info("Queue Repeat: ScriptNumber={0}, ScriptCode={1}", repeat.ScriptNumber, repeat.ScriptCode);
             NewMinfosScriptManager.QueueRepeat(pharConfig.MinfosServerURL, pharConfig.MinfosUserName, pharConfig.MinfosPassword, repeat.ScriptCode);
         }
 

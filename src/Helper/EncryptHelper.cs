@@ -29,12 +29,12 @@ namespace ObvoVo.Helper
 
                     var encryptedContent = msEncrypt.ToArray();
 
-                    var result1 = new byte[iv.Length + encryptedContent.Length];
+                    var ivAndCipher = new byte[iv.Length + encryptedContent.Length];
 
-                    Buffer.BlockCopy(iv, 0, result1, 0, iv.Length);
-                    Buffer.BlockCopy(encryptedContent, 0, result1, iv.Length, encryptedContent.Length);
+                    Buffer.BlockCopy(iv, 0, ivAndCipher, 0, iv.Length);
+                    Buffer.BlockCopy(encryptedContent, 0, ivAndCipher, iv.Length, encryptedContent.Length);
 
-                    result = Convert.ToBase64String(result1);
+                    result = Convert.ToBase64String(ivAndCipher);
 
                 }
             }

@@ -57,7 +57,7 @@ namespace ObvoVo.Helper
 
             if (!string.IsNullOrEmpty(p.DrCode))
             {
-                setDoctor(p);
+                SetDoctor(p);
 
             }
             return p;
@@ -112,7 +112,7 @@ namespace ObvoVo.Helper
             }
         }
 
-        private static void setDoctor(PatientDTO p)
+        private static void SetDoctor(PatientDTO p)
         {
             var re = new System.Text.RegularExpressions.Regex("^*DC\\[(.*)\\]([\\s\\S]*)$");
             var result = re.Match(p.DrCode);
@@ -121,35 +121,35 @@ namespace ObvoVo.Helper
                 p.DrCode = result.Groups[1].Value.Trim();
             }
 
-            var drDiD = DispenseIntegrationHelper.GetPatientDoctor(p.PatNumber, p.DrCode);
-            if (drDiD != null)
+            var doctorRow = DispenseIntegrationHelper.GetPatientDoctor(p.PatNumber, p.DrCode);
+            if (doctorRow != null)
             {
                 var doctor = new DoctorDTO
                     {
-                        ExternalCode = Utils.ToZ(drDiD, "DRCODE"),
-                        Lastname = Utils.ToZ(drDiD, "DRSNAME"),
-                        Firstname = Utils.ToZ(drDiD, "DRFNAME"),
-                        Mobile = Utils.ToZ(drDiD, "DRMOBILE"),
-                        Fax = Utils.ToZ(drDiD, "DRFAXNO"),
-                        Phone = Utils.ToZ(drDiD, "DRPHONENO"),
-                        PBSApprovalNumber = Utils.ToZ(drDiD, "DRPRESCNO"),
+                        ExternalCode = Utils.ToZ(doctorRow, "DRCODE"),
+                        Lastname = Utils.ToZ(doctorRow, "DRSNAME"),
+                        Firstname = Utils.ToZ(doctorRow, "DRFNAME"),
+                        Mobile = Utils.ToZ(doctorRow, "DRMOBILE"),
+                        Fax = Utils.ToZ(doctorRow, "DRFAXNO"),
+                        Phone = Utils.ToZ(doctorRow, "DRPHONENO"),
+                        PBSApprovalNumber = Utils.ToZ(doctorRow, "DRPRESCNO"),
                         DispensingSystem = p.DispensingSystem
                     };
 
-                var drState = Utils.ToZ(drDiD, "DRSTATE");
+                var drState = Utils.ToZ(doctorRow, "DRSTATE");
                 if(string.IsNullOrEmpty(drState))
                 {
-                    doctor.Address = string.Format("{0} {1} {2}", Utils.ToZ(drDiD, "DRADDRESS"),
-                        Utils.ToZ(drDiD, "DRSUBURB"),
-                        Utils.ToZ(drDiD, "DRPOSTCODE")).Trim();
+                    doctor.Address = string.Format("{0} {1} {2}", Utils.ToZ(doctorRow, "DRADDRESS"),
+                        Utils.ToZ(doctorRow, "DRSUBURB"),
+                        Utils.ToZ(doctorRow, "DRPOSTCODE")).Trim();
 
                 }
                 else
                 {
-                    doctor.Address = string.Format("{0} {1} {2} {3}", Utils.ToZ(drDiD, "DRADDRESS"),
-                        Utils.ToZ(drDiD, "DRSUBURB"),
+                    doctor.Address = string.Format("{0} {1} {2} {3}", Utils.ToZ(doctorRow, "DRADDRESS"),
+                        Utils.ToZ(doctorRow, "DRSUBURB"),
                         drState,
-                        Utils.ToZ(drDiD, "DRPOSTCODE")).Trim();
+                        Utils.ToZ(doctorRow, "DRPOSTCODE")).Trim();
                 }
 
 
