@@ -501,7 +501,7 @@ namespace ObvoVo.Controller
                     needChange = ApplyQuantityChange(s, fredScript);
                 }
             }
-            #region Similiar Fields
+            #region Similar Fields
 
             s.DateDispensed = script.DispenseDate;
             s.MaxDispense = Convert.ToInt32(script.Repeats);
@@ -693,7 +693,7 @@ namespace ObvoVo.Controller
 
         /// <summary>
         /// Updates repeats left
-        /// FrnnNXT API doesn't support getting ItemHistory by patient id so we have to keep track here
+        /// FredNXT API doesn't support getting ItemHistory by patient id so we have to keep track here
         /// </summary>
         /// <param name="db"></param>
         /// <param name="patient"></param>
@@ -743,10 +743,6 @@ namespace ObvoVo.Controller
             string result = Utils.RemoveRACFIDAndNoises(directions);
             return Utils.Left(result, 200);
         }
-
-        #endregion
-
-        #region Mapping
 
         /// <summary>
         /// Map from FredNXTFacility to PractiPakPlus FREDNXT_FACILITY

@@ -3,9 +3,9 @@
  * repeats from the dispensing data folder, in both cases through the vfpoledb OLE DB provider. The
  * two folders are fixed at construction: FredDataPath for reading repeats and DoRptsPath for the
  * DORPTS table. Reset first makes sure the table exists with DPATNO and DRPTNO columns and then
- * empties it. Save inserts one row; if the insert fails, it drops and recreates the table and
- * retries once. Every insert also ensures a norptprn.dat marker file in a data folder beside
- * DoRptsPath, which the log describes as disabling printing.
+ * empties it. Save inserts one row; if the insert fails, it recreates the table when its
+ * structure is wrong and retries once. Every insert also ensures a norptprn.dat marker file in a
+ * data folder beside DoRptsPath, which the log describes as disabling printing.
  */
 using FredServices.Exceptions;
 using FredServices.Manager;
