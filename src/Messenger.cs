@@ -54,7 +54,7 @@ namespace ObvoVo
             var sendMessageRequest = new SendMessageRequest { QueueUrl = response.QueueUrl, MessageBody = content };
             // The send result is discarded; success is shown only by the task completing without
             // an exception.
-            var result = await _client.SendMessageAsync(sendMessageRequest);
+            await _client.SendMessageAsync(sendMessageRequest);
         }
         public async Task<string> FetchMessageFromSQS(bool willRemove = false)
         {
@@ -77,7 +77,6 @@ namespace ObvoVo
             if (willRemove && msg != null)
             {
                 await _client.DeleteMessageAsync(response.QueueUrl, msg.ReceiptHandle);
-                return msg.Body;
             }
             return msg?.Body;
         }
@@ -92,11 +91,9 @@ namespace ObvoVo
                 getSessionTokenRequest.DurationSeconds = 7200; // seconds
                 Credentials credentials =
                     stsClient.GetSessionToken(getSessionTokenRequest).Credentials;
-                var sessionCredentials =
-                    new SessionAWSCredentials(credentials.AccessKeyId,
-                        credentials.SecretAccessKey,
-                        credentials.SessionToken);
-                return sessionCredentials;
+                return new SessionAWSCredentials(credentials.AccessKeyId,
+                    credentials.SecretAccessKey,
+                    credentials.SessionToken);
             }
         }
     }

@@ -123,11 +123,11 @@ namespace ObvoVo.Controller
 
                 if (fredConfig != null && fredConfig.EnableUpload)
                 {
-                    logger.Info($"[FredNXT] Start Processed FredNXT sync data!");
+                    logger.Info("[FredNXT] Start Processed FredNXT sync data!");
 
                     if (!PractiPakPlus.DatabaseModels.Services.DBConfigService.InitDatabase(false))
                     {
-                        logger.Error($"[FredNXT] Unable to connect to local database. Please check dbconfig.xml");
+                        logger.Error("[FredNXT] Unable to connect to local database. Please check dbconfig.xml");
                     }
                     else
                     {
@@ -141,11 +141,11 @@ namespace ObvoVo.Controller
                             DataSettingsManager.SetFredNXTLastCheck(DateTime.Now);
                     }
 
-                    logger.Info($"[FredNXT] End Processed FredNXT sync data!");
+                    logger.Info("[FredNXT] End Processed FredNXT sync data!");
                 }
                 else
                 {
-                    logger.Info($"[FredNXT] Skipped FredNXT sync (FredNXTEnableUpload is false)");
+                    logger.Info("[FredNXT] Skipped FredNXT sync (FredNXTEnableUpload is false)");
                 }
 
             }
@@ -431,7 +431,7 @@ namespace ObvoVo.Controller
 
                 this.UploadDoctor(pharmacy);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 logger.Error(e.ToString());
             }
@@ -492,7 +492,7 @@ namespace ObvoVo.Controller
             try
             {
                 // URL endpoint
-                string URL_END_POINT = $"{this.webApiConfig.URL}/{"external/api/patient/add"}";
+                string URLEndPoint = $"{this.webApiConfig.URL}/external/api/patient/add";
 
                 foreach (var patient in facility.Patients)
                 {
@@ -518,7 +518,7 @@ namespace ObvoVo.Controller
                     string strOutput = "";
 
                     // Send synced data
-                    if (AlnoVioCloudHelper.SendMessageToCloud("patient", engine, webApiConfig, URL_END_POINT, pharmacy.PharmacyGuid.ToString(), json, out strOutput))
+                    if (AlnoVioCloudHelper.SendMessageToCloud("patient", engine, webApiConfig, URLEndPoint, pharmacy.PharmacyGuid.ToString(), json, out strOutput))
                     {
                         logger.Info($"Patient: {patient.Fullname} uploaded");
                     }
@@ -725,7 +725,7 @@ namespace ObvoVo.Controller
             try
             {
                 // URL endpoint
-                string URLEndPoint = $"{this.webApiConfig.URL}/{"external/api/patient/add"}";
+                string URLEndPoint = $"{this.webApiConfig.URL}/external/api/patient/add";
 
                 // Modify primary key to fit with cloud database 
                 patient.id = $"{pharmacy.PharmacyGuid}-{patient.Id}";

@@ -47,7 +47,6 @@ namespace ObvoVo.Controller
 
                 logger.Info("Task Dispense System Started...");
                 logger.Info("Dispense script lookback: {0} day(s)", GetScriptLookbackDays());
-                var result = new List<string>();
                 // Only import the selected table name
                 if (sqsReponse.Cmd == "refresh" && sqsReponse.Table == "patient" && sqsReponse.Payload != null && sqsReponse.Payload.Any(x => x.Key == "PNUMBER"))
                 {
@@ -55,7 +54,7 @@ namespace ObvoVo.Controller
                 }
                 else
                 {
-                    var tmpResult = ImportPatientsScripts().Result;
+                    ImportPatientsScripts().Wait();
                 }
             }
             catch (Exception ex)
@@ -345,7 +344,7 @@ namespace ObvoVo.Controller
                             }
 
                             var patDto = ImportFromDispensingHelper.GetPatientDto(dataRow, pharConfig.DispensingSystem);
-                            var fredPatDet = (FredPatDet)null;
+                            FredPatDet fredPatDet = null;
                             if (pharConfig.DispensingSystem == DispensingSystem.FredPak)
                             {
                                 var dataRowDetails = _dispenseIntegrationHelper.GetPatientsDetails(patDto.PatNumber);
@@ -787,7 +786,7 @@ namespace ObvoVo.Controller
                     var response = await client.GetAsync(url + "?" + string.Join("&", queryString.Select(x => string.Format("{0}={1}", x.Key, x.Value))));
 
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Helper.BaseMultipleResponse<ScriptTrackingResponse>>(content);
+                    var result = JsonConvert.DeserializeObject<BaseMultipleResponse<ScriptTrackingResponse>>(content);
                     return result.Data;
                 }
             }
@@ -821,8 +820,8 @@ namespace ObvoVo.Controller
                     script_numbers = scriptNumbers
                 };
                 var json = JsonConvert.SerializeObject(data);
-                var buffer = System.Text.Encoding.UTF8.GetBytes(json);
-                using (var content = new System.Net.Http.StreamContent(new System.IO.MemoryStream(buffer)))
+                var buffer = Encoding.UTF8.GetBytes(json);
+                using (var content = new System.Net.Http.StreamContent(new MemoryStream(buffer)))
                 {
                     content.Headers.ContentLength = buffer.Length;
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -836,7 +835,6 @@ namespace ObvoVo.Controller
                     logger.Error("Failed to remove scripts: " + result);
                 }
             }
-            return;
         }
 
         public async Task VerifyDeferredScripts()

@@ -290,7 +290,7 @@ namespace ObvoVo.Controller
             }
             catch (Exception e)
             {
-                RaiseMessage($"An error occurred, please check the log file for more information");
+                RaiseMessage("An error occurred, please check the log file for more information");
                 logger.Log(LogLevel.Fatal, e.ToString());
                 throw;
             }
@@ -485,7 +485,7 @@ namespace ObvoVo.Controller
         private void UpdateExistingTracking(ScriptTracking s, FREDNXT_SCRIPT script, FredNXTDispenseScript fredScript)
         {
             bool needChange = false;
-            string scriptStatus = Common.Helper.ConvertStatusTracking.GetStatus(fredScript.ScriptStatus);
+            string scriptStatus = ConvertStatusTracking.GetStatus(fredScript.ScriptStatus);
             if (scriptStatus == DispenseSystemStatus.Cancelled)
             {
                 needChange = ApplyCancelledStatus(s, script, fredScript);
@@ -507,7 +507,7 @@ namespace ObvoVo.Controller
             s.MaxDispense = Convert.ToInt32(script.Repeats);
             s.DispenseNum = script.RepeatNumber;
             s.DispenseStatus = fredScript.IsOwing ? DispenseSystemStatus.ScriptOwing :
-                                               Common.Helper.ConvertStatusTracking.GetStatus(fredScript.ScriptStatus);
+                                               ConvertStatusTracking.GetStatus(fredScript.ScriptStatus);
             if (s.DrugCode != fredScript.DrugCode)
             {
                 s.DrugCode = fredScript.DrugCode;
@@ -1027,7 +1027,7 @@ namespace ObvoVo.Controller
             }
             catch (Exception exp)
             {
-                logger.Log(LogLevel.Error, exp.ToString(), $"Get FredNXT Doctor has an error");
+                logger.Log(LogLevel.Error, exp.ToString(), "Get FredNXT Doctor has an error");
                 RaiseMessage($"Failed to get Doctor with Id: {doctorId}");
             }
 
@@ -1048,8 +1048,8 @@ namespace ObvoVo.Controller
             }
             catch (Exception exp)
             {
-                logger.Log(LogLevel.Error, exp.ToString(), $"Failed to get all FredNXT Doctors");
-                RaiseMessage($"Failed to get all FredNXT Doctors");
+                logger.Log(LogLevel.Error, exp.ToString(), "Failed to get all FredNXT Doctors");
+                RaiseMessage("Failed to get all FredNXT Doctors");
             }
 
             return doctorList;
@@ -1071,7 +1071,7 @@ namespace ObvoVo.Controller
             }
             catch (Exception exp)
             {
-                logger.Log(LogLevel.Error, exp.ToString(), $"Failed to get scripts of patient");
+                logger.Log(LogLevel.Error, exp.ToString(), "Failed to get scripts of patient");
                 RaiseMessage($"Failed to get scripts of patient Id: {fredPatId}");
             }
 

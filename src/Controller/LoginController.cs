@@ -23,7 +23,7 @@ namespace ObvoVo.Controller
             {
                 logger.Info("Awatting login with AlnoVio Cloud...");
                 Token token;
-                if (AlnoVioCloudHelper.TryRefreshToken(webApiConfig, out token) == true)
+                if (AlnoVioCloudHelper.TryRefreshToken(webApiConfig, out token))
                 {
                     logger.Info("Login with Alnovio Cloud succeed!");
 
@@ -48,7 +48,7 @@ namespace ObvoVo.Controller
             {
                 logger.Info("Awatting Re-login with AlnoVio Cloud...");
                 Token token;
-                if (AlnoVioCloudHelper.TryRefreshToken(webApiConfig, out token) == true)
+                if (AlnoVioCloudHelper.TryRefreshToken(webApiConfig, out token))
                 {
                     logger.Info("Re-login with Alnovio Cloud succeed!");
 

@@ -554,8 +554,7 @@ namespace ObvoVo.Controller
                             }
 
                             File.WriteAllText(fileFullName, stringBuilder.ToString().Trim());
-                            logger.Info(string.Format("a CSV file was exported. Path: {0}", fileFullName),
-                                            "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            logger.Info(string.Format("a CSV file was exported. Path: {0}", fileFullName));
                         }
                     }
                 }

@@ -130,7 +130,7 @@ namespace ObvoVo.Controller
                 conn.Open();
                 OleDbCommand command = conn.CreateCommand();
                 List<DoRpt> doRpts = new List<DoRpt>();
-                string sql = string.Format("SELECT DPATNO, DRPTNO FROM DORPTS");
+                string sql = "SELECT DPATNO, DRPTNO FROM DORPTS";
                 command.CommandText = sql;
                 using (OleDbDataReader reader = command.ExecuteReader())
                 {
@@ -156,8 +156,7 @@ namespace ObvoVo.Controller
                 {
                     conn.Open();
                     OleDbCommand command = conn.CreateCommand();
-                    List<DoRpt> doRpts = new List<DoRpt>();
-                    string sql = string.Format("SELECT COUNT(*) FROM DORPTS");
+                    string sql = "SELECT COUNT(*) FROM DORPTS";
                     command.CommandText = sql;
                     quantity = (decimal)command.ExecuteScalar();
                 }

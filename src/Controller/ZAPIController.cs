@@ -1,4 +1,6 @@
 using NLog;
+using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using ZScript = ZService.Model.ZScript;
 
@@ -23,7 +25,7 @@ namespace ObvoVo.Controller
             _zAPIBatchId = oiPharmacyConfigDTO.ZAPIBatchId;
         }
 
-        public System.Data.DataRow GetPatientByPatientNumber(int patNum)
+        public DataRow GetPatientByPatientNumber(int patNum)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -42,7 +44,7 @@ namespace ObvoVo.Controller
             return ZService.Manager.ZPatientManager.GetPatient(_zAPIServiceURL, _token, patNum);
         }
 
-        public System.Data.DataTable GetPatientsByNHCode(string nhCode, string patName, int max)
+        public DataTable GetPatientsByNHCode(string nhCode, string patName, int max)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -61,12 +63,12 @@ namespace ObvoVo.Controller
             return ZService.Manager.ZPatientManager.LoadPatients(_zAPIServiceURL, _token, nhCode, patName, max);
         }
 
-        public System.Data.DataTable GetScriptsByPatNum(long patNum, int lastMaxDays)
+        public DataTable GetScriptsByPatNum(long patNum, int lastMaxDays)
         {
             return GetScriptsByPatNum(patNum, lastMaxDays, null);
         }
 
-        public System.Data.DataTable GetScriptsByPatNum(long patNum, int lastMaxDays, string zPatientId)
+        public DataTable GetScriptsByPatNum(long patNum, int lastMaxDays, string zPatientId)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -128,7 +130,7 @@ namespace ObvoVo.Controller
             return ZService.Manager.ZRepeatManager.GetRepeatsLeft(_zAPIServiceURL, _token, patNum, scriptNumber);
         }
 
-        public System.Data.DataRow GetDoctorByPatientNumber(string doctorId)
+        public DataRow GetDoctorByPatientNumber(string doctorId)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -147,7 +149,7 @@ namespace ObvoVo.Controller
             return ZService.Manager.ZDoctorManager.GetDoctor(_zAPIServiceURL, _token, doctorId);
         }
 
-        public void ZApiBatchDispensing(System.Collections.Generic.List<string> scriptIds)
+        public void ZApiBatchDispensing(List<string> scriptIds)
         {
             ZService.Manager.ZAPIManager.BatchDispensing(_zAPIServiceURL,
                 _token,
@@ -156,7 +158,7 @@ namespace ObvoVo.Controller
                 scriptIds);
         }
 
-        public System.Collections.Generic.IEnumerable<string> GetScriptIds(System.Collections.Generic.List<long> scriptNums)
+        public IEnumerable<string> GetScriptIds(List<long> scriptNums)
         {
             var script = ZService.Manager.ZScriptManager.GetScriptsByScriptNumbers(_zAPIServiceURL, _token, scriptNums);
 
@@ -171,11 +173,11 @@ namespace ObvoVo.Controller
             }
             else
             {
-                return new System.Collections.Generic.List<string>();
+                return new List<string>();
             }
         }
 
-        public System.Collections.Generic.IEnumerable<ZScript> GetScriptsByScriptNumbers(System.Collections.Generic.List<long> scriptNums)
+        public IEnumerable<ZScript> GetScriptsByScriptNumbers(List<long> scriptNums)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -187,7 +189,7 @@ namespace ObvoVo.Controller
                 if (string.IsNullOrEmpty(_token))
                 {
                     _logger.Error("Can't login to Z API");
-                    return new System.Collections.Generic.List<ZScript>();
+                    return new List<ZScript>();
                 }
             }
 

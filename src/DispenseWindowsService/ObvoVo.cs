@@ -456,13 +456,8 @@ namespace DispenseWindowsService
                         //Apply for Process all Sync Target
                         ProcessUploadData(sqsReponse);
 
-                        // Copies the helper's current token into token whenever the two references
-                        // differ.
-                        Token oldToken = AlnoVioCloudHelper.CurrentToken;
-                        if (oldToken != token)
-                        {
-                            token = oldToken;
-                        }
+                        // Takes the helper's current token, which a re-login may have replaced.
+                        token = AlnoVioCloudHelper.CurrentToken;
                     }
                     else
                     {
@@ -505,7 +500,7 @@ namespace DispenseWindowsService
                     sqsConfig.AWSSQSQueue = pharmacyConfig.AWSSQSQueueName ??
                         DataSettingsManager.AWSSQSQueue;
 
-                    logger.Info($"Pharmacy config fetched succeed!");
+                    logger.Info("Pharmacy config fetched succeed!");
                 }
                 else
                 {
@@ -648,7 +643,7 @@ namespace DispenseWindowsService
             // With includeBaseDirectory false, the log files sit at the root of the archive.
             ZipFile.CreateFromDirectory(path + "/logs/", zipPath, CompressionLevel.Optimal, false);
             S3Helper.UploadReportToS3(File.OpenRead(zipPath), zipName, "zip");
-            File.Delete(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), zipName));
+            File.Delete(zipPath);
         }
 
         private void UpdateSyncStatus(bool isSynced)
