@@ -75,14 +75,14 @@ namespace ObvoVo.Controller
                     client.DefaultRequestHeaders.Add("Authorization", tokenData.token);
                 }
 
-                var contentJsonBytes = System.Text.Encoding.UTF8.GetBytes(myJson);
+                var contentJsonBytes = Encoding.UTF8.GetBytes(myJson);
 
-                using (var sw = new System.Net.Http.StreamContent(new MemoryStream(contentJsonBytes)))
+                using (var content = new System.Net.Http.StreamContent(new MemoryStream(contentJsonBytes)))
                 {
                     var url = string.Format("{0}/{1}", _webApiConfig.URL, "api/quickdispense/ids");
-                    sw.Headers.ContentLength = contentJsonBytes.Length;
-                    sw.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                    return client.PostAsync(url, sw).Result.Content.ReadAsStringAsync().Result;
+                    content.Headers.ContentLength = contentJsonBytes.Length;
+                    content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                    return client.PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
                 }
             }
         }
